@@ -27,7 +27,7 @@ public sealed class Chercheur : IDisposable
     {
         this.journal = journal;
         this.interfaces = interfaces ?? AdressesLocales;
-        http = new HttpClient(new SocketsHttpHandler { UseCookies = false,
+        http = new HttpClient(new HttpClientHandler { UseCookies = false,
             AllowAutoRedirect = false, UseProxy = false })
         { Timeout = TimeSpan.FromSeconds(3) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DalleZo/" + VersionApp.Numero + " (Windows)");
@@ -173,7 +173,7 @@ public sealed class Chercheur : IDisposable
         catch (System.Net.Sockets.SocketException) { return new(); }
         catch (ArgumentException) { return new(); } // interface hors de portée du multicast
         return Mdns.Resoudre(lus, "_norvenix-box._tcp.local").Trouvees
-            .Where(t => accepter(t.Hote)).Select(t => (t.Hote, t.Port)).ToList();
+            .Where(t => accepter(t.Ip)).Select(t => (t.Ip, t.Port)).ToList();
     }
 
     private static async Task Recevoir(System.Net.Sockets.UdpClient udp, ushort id,

@@ -1187,7 +1187,7 @@ public sealed class FenetrePrincipale : Form
     /// Les cookies du WebView2 pour une adresse, lus sur le fil de la fenêtre.
     private Task<string> CookiesPour(Uri u)
     {
-        if (InvokeRequired) { return Invoke(() => CookiesPour(u)); }
+        if (InvokeRequired) { return (Task<string>)Invoke(() => CookiesPour(u)); }
         return CookiesDuChargement(u);
     }
 

@@ -151,7 +151,7 @@ public static class Mdns
                         break;
                     case TypeDns.A:
                         if (longueur == 4)
-                            enr.Add(new EnregistrementDns(nom, TypeDns.A, ttl, Adresse: new IPAddress(p.Slice(pos, 4))));
+                            enr.Add(new EnregistrementDns(nom, TypeDns.A, ttl, Adresse: new IPAddress(p.Slice(pos, 4).ToArray())));
                         break;
                 }
             pos = suivant;

@@ -69,8 +69,8 @@ public static class MiseAJour
             // reading, and no progress is reported.
             var total = reponse.Content.Headers.ContentLength ?? 0;
             if (total > TailleMax) return (null, "fichier trop gros");
-            await using (var source = await reponse.Content.ReadAsStreamAsync(fin).ConfigureAwait(false))
-            await using (var cible = File.Create(chemin))
+            using (var source = await reponse.Content.ReadAsStreamAsync(fin).ConfigureAwait(false))
+            using (var cible = File.Create(chemin))
             {
                 var tampon = new byte[65536];
                 long lu = 0;

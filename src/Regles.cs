@@ -222,8 +222,8 @@ public static class Regles
     }
 
     public static string SerieNormalisee(string s)
-        => s.ToUpperInvariant().Replace("-", "", StringComparison.Ordinal)
-                              .Replace(" ", "", StringComparison.Ordinal);
+        => s.ToUpperInvariant().Replace("-", "")
+                              .Replace(" ", "");
 
     public static bool HoteAutorise(Uri url)
     {

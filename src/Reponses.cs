@@ -18,7 +18,7 @@ public sealed record Reponse(int Statut, byte[] Octets, string? Type, string? Di
 /// <summary>
 /// Le client http d’État : <strong>le seul</strong> endroit de l’application où l’on ouvre un
 /// chemin réseau, et le seul à ajouter un jeton d’autorisation. Cookies manuels,
-/// 8 s de connexion, contenu décompressé, redirections non suivies. Aucun délai global :
+/// contenu décompressé, redirections non suivies. Aucun délai global :
 /// c’est le délai de chaque appel qui commande.
 /// </summary>
 public sealed class ClientCloud : IDisposable
@@ -35,12 +35,11 @@ public sealed class ClientCloud : IDisposable
         this.cookies = cookies;
         // Automatic cookies are off, so only the header built from the callback is sent. The
         // client timeout is infinite, so each call's delay governs.
-        http = new(new SocketsHttpHandler
+        http = new(new HttpClientHandler
         {
             UseCookies = false,
             AllowAutoRedirect = false,
-            AutomaticDecompression = DecompressionMethods.All,
-            ConnectTimeout = TimeSpan.FromSeconds(8),
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
         }) { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DalleZo/" + VersionApp.Numero + " (Windows)");
     }
@@ -105,7 +104,7 @@ public sealed class ClientCloud : IDisposable
             // with an empty body.
             if (r.StatusCode is HttpStatusCode.Moved or HttpStatusCode.Redirect
                 or HttpStatusCode.RedirectKeepVerb or HttpStatusCode.TemporaryRedirect
-                or HttpStatusCode.PermanentRedirect)
+                or (HttpStatusCode)308)
             {
                 Trace.Res(r.StatusCode, parcours, "[redirection]");
                 return new((int)r.StatusCode, [], null, null, r.Headers.Location);
@@ -123,15 +122,8 @@ public sealed class ClientCloud : IDisposable
                 await tampon.WriteAsync(lu.AsMemory(0, n), expire.Token);
             }
             var octets = tampon.ToArray();
-            // Error statuses throw only after the whole body is read, so the server's own message
-            // can go into the exception.
-            if ((int)r.StatusCode >= 400)
-            {
-                throw new LoginException(
-                    "Erreur " + (int)r.StatusCode + " sur " + r.RequestMessage!.RequestUri!.AbsoluteUri +
-                    (octets.Length == 0 ? "" : " : " + Encoding.UTF8.GetString(octets)));
-            }
-            // Bodies under 600 bytes are traced in full, and larger ones only as a placeholder.
+            // Error statuses are answered like the others, body included: the caller reads the
+            // status. Bodies under 600 bytes are traced in full, and larger ones only as a placeholder.
             Trace.Res(r.StatusCode, parcours, octets.Length < 600 ? Encoding.UTF8.GetString(octets) : "[contenu]");
             // A relative Location is resolved against the address of the request.
             return new((int)r.StatusCode, octets, r.Content.Headers.ContentType?.MediaType,
@@ -144,7 +136,7 @@ public sealed class ClientCloud : IDisposable
             // propagate unchanged.
             var msg = "Aucune réponse du service après " + (int)delai.TotalSeconds + " s.";
             Trace.LogHote("req !! " + m.Method.Method + " " + parcours + "  → " + msg + "\n");
-            throw new LoginException(msg);
+            return new(0, [], null, null, null);
         }
         catch (HttpRequestException e)
         {
@@ -156,7 +148,7 @@ public sealed class ClientCloud : IDisposable
                 ? "Impossible de joindre le cloud — vérifiez votre connexion Internet."
                 : "Le cloud ne répond plus (" + cause + ").";
             Trace.LogHote("req !! " + m.Method.Method + " " + parcours + "  → " + msg + "\n");
-            throw new LoginException(msg);
+            return new(0, [], null, null, null);
         }
     }
 

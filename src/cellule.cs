@@ -5,7 +5,7 @@ using System.Net;
 /// <summary>Un enregistrement lu dans une réponse mDNS.</summary>
 public sealed record EnregistrementDns(
     string Nom, TypeDns Type, uint Ttl,
-    string Cible, int Port, IPAddress Adresse);
+    string? Cible = null, int Port = 0, IPAddress? Adresse = null);
 
 /// <summary>Une réponse DNS analysée, enregistrements des trois sections confondus.</summary>
 public sealed record ReponseDns(
