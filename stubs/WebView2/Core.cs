@@ -137,15 +137,48 @@ public class CoreWebView2Cookie(string name, string value)
     public string Value { get; } = value;
 }
 
+/// <summary>Les cookies, gardés comme par WebView2 dans le dossier de données (cookies.txt).</summary>
 public class CoreWebView2CookieManager
 {
+    private readonly string? fichier;
+    private readonly List<string> recus = [];
+
+    internal CoreWebView2CookieManager(string? dossier)
+    {
+        if (dossier is null) { return; }
+        fichier = Path.Combine(dossier, "cookies.txt");
+        if (!File.Exists(fichier)) { return; }
+        foreach (var ligne in File.ReadAllLines(fichier)) { Garder(ligne.Split(new[] { ' ' }, 2)); }
+    }
+
     internal CookieContainer Boite { get; private set; } = new();
+
+    /// <summary>Un Set-Cookie reçu pour une adresse : dans la boîte et sur le disque.</summary>
+    internal void Garder(params string[] adresseEtEntete)
+    {
+        try { Boite.SetCookies(new Uri(adresseEtEntete[0]), adresseEtEntete[1]); }
+        catch (CookieException) { return; }
+        recus.Add(string.Join(" ", adresseEtEntete));
+        Enregistrer();
+    }
+
+    private void Enregistrer()
+    {
+        if (fichier is null) { return; }
+        Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
+        File.WriteAllLines(fichier, recus);
+    }
 
     public Task<List<CoreWebView2Cookie>> GetCookiesAsync(string uri)
         => Task.FromResult(Boite.GetCookies(new Uri(uri)).Cast<Cookie>()
             .Select(c => new CoreWebView2Cookie(c.Name, c.Value)).ToList());
 
-    public void DeleteAllCookies() => Boite = new();
+    public void DeleteAllCookies()
+    {
+        Boite = new();
+        recus.Clear();
+        Enregistrer();
+    }
 }
 
 /// <summary>Le moteur : navigation, événements dans l'ordre de WebView2, cookies, dossiers virtuels.</summary>
@@ -159,14 +192,15 @@ public class CoreWebView2
     private readonly List<string> scripts = [];
     private int numero;
 
-    internal CoreWebView2(Action<string, string> montrer, Action<string> statut)
+    internal CoreWebView2(string? dossier, Action<string, string> montrer, Action<string> statut)
     {
+        CookieManager = new(dossier);
         this.montrer = montrer;
         this.statut = statut;
     }
 
     public CoreWebView2Settings Settings { get; } = new();
-    public CoreWebView2CookieManager CookieManager { get; } = new();
+    public CoreWebView2CookieManager CookieManager { get; }
     public string Source { get; private set; } = "about:blank";
     public string DocumentTitle { get; private set; } = "";
     public bool CanGoBack => historique.Count > 1;
@@ -288,13 +322,19 @@ public class CoreWebView2
             using var client = new HttpClient(new HttpClientHandler
             {
                 AllowAutoRedirect = false,
-                CookieContainer = CookieManager.Boite,
+                UseCookies = false,
                 ServerCertificateCustomValidationCallback = (_, _, _, erreurs) =>
                     erreurs == System.Net.Security.SslPolicyErrors.None || certificatsAdmis.Contains(u.Host) || !(refuse = true),
             }) { Timeout = TimeSpan.FromSeconds(20) };
             var m = new HttpRequestMessage(HttpMethod.Get, u);
             m.Headers.TryAddWithoutValidation("User-Agent", Settings.UserAgent);
-            try { return (await client.SendAsync(m), CoreWebView2WebErrorStatus.Unknown); }
+            if (CookieManager.Boite.GetCookieHeader(u) is { Length: > 0 } cookies) { m.Headers.TryAddWithoutValidation("Cookie", cookies); }
+            try
+            {
+                var r = await client.SendAsync(m);
+                if (r.Headers.TryGetValues("Set-Cookie", out var poses)) { foreach (var p in poses) { CookieManager.Garder(u.AbsoluteUri, p); } }
+                return (r, CoreWebView2WebErrorStatus.Unknown);
+            }
             catch (HttpRequestException) when (refuse)
             {
                 var e = new CoreWebView2ServerCertificateErrorDetectedEventArgs(u.AbsoluteUri, CoreWebView2WebErrorStatus.CertificateIsInvalid);

@@ -32,7 +32,7 @@ public class WebView2 : Control
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
     {
-        CoreWebView2 ??= new CoreWebView2(
+        CoreWebView2 ??= new CoreWebView2(environment?.UserDataFolder,
             (adresse, html) => { ligne.Text = adresse; document.Text = html.Replace("<", "\r\n<").TrimStart(); },
             script => statut.Text = script);
         return Task.CompletedTask;
