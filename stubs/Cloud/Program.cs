@@ -84,8 +84,9 @@ app.MapGet("/deconnexion", (HttpContext c, string? app) =>
 
 app.MapGet("/api/moi", (HttpContext c) => Api(c, _ => true, k => Results.Json(new { email = k.Email, studio = k.Studio, exploitant = k.Exploitant })));
 
-app.MapGet("/studio", (HttpContext c) => Page(c, k => k.Studio || k.Exploitant, k => Html("Mes Écrins",
-    $"<h1>Mes Écrins — {organisation}</h1><p>{k.Email}</p><ul>"
+app.MapGet("/studio", (HttpContext c) => Page(c, _ => true, k => !k.Studio && !k.Exploitant
+    ? Html("Mes Écrins", $"<h1>Mes Écrins</h1><p>{k.Email} : ce compte n'a accès à aucun Écrin.</p><a href=\"/deconnexion\">Se déconnecter</a>")
+    : Html("Mes Écrins", $"<h1>Mes Écrins — {organisation}</h1><p>{k.Email}</p><ul>"
     + string.Concat(parc.ToList().Select(e => $"<li><a href=\"/studio/site/{e.Id}/configurer?serie={e.Serie}\">{e.Nom}</a> {e.Serie} v{e.Version} ({e.Statut})</li>"))
     + "</ul><section id=\"notices\"><h2>Notices</h2><a href=\"/studio/notices/guide-installation.pdf\">Guide d'installation (PDF)</a></section>"
     + "<p><a href=\"https://fournisseur.example/ecrin\">Le site du fournisseur</a> · <a href=\"/deconnexion\">Se déconnecter</a></p>"

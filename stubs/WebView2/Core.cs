@@ -326,7 +326,7 @@ public class CoreWebView2
                 ServerCertificateCustomValidationCallback = (_, _, _, erreurs) =>
                     erreurs == System.Net.Security.SslPolicyErrors.None || certificatsAdmis.Contains(u.Host) || !(refuse = true),
             }) { Timeout = TimeSpan.FromSeconds(20) };
-            var m = new HttpRequestMessage(HttpMethod.Get, u);
+            var m = new HttpRequestMessage(HttpMethod.Get, u.GetLeftPart(UriPartial.Query));
             m.Headers.TryAddWithoutValidation("User-Agent", Settings.UserAgent);
             if (CookieManager.Boite.GetCookieHeader(u) is { Length: > 0 } cookies) { m.Headers.TryAddWithoutValidation("Cookie", cookies); }
             try

@@ -11,7 +11,7 @@ public class WebView2 : Control
 {
     private readonly TextBox ligne = new() { Dock = DockStyle.Top };
     private readonly TextBox document = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
-    private readonly Label statut = new() { Dock = DockStyle.Bottom, Height = 22, AutoEllipsis = true };
+    private readonly Label statut = new() { Dock = DockStyle.Bottom, Height = 22, AutoEllipsis = true, UseMnemonic = false };
 
     public WebView2()
     {
@@ -35,6 +35,7 @@ public class WebView2 : Control
         CoreWebView2 ??= new CoreWebView2(environment?.UserDataFolder,
             (adresse, html) => { ligne.Text = adresse; document.Text = html.Replace("<", "\r\n<").TrimStart(); },
             script => statut.Text = script);
+        CoreWebView2.NavigationCompleted += (_, _) => ligne.Text = CoreWebView2.Source;
         return Task.CompletedTask;
     }
 

@@ -1,0 +1,166 @@
+using Xunit;
+
+namespace DalleZo.Tests;
+
+/// <summary>Les métiers qui parlent au cloud, par la vraie fenêtre et le remplaçant du cloud.</summary>
+public class CloudTests
+{
+    static CloudTests() => Banc.Preparer();
+
+    private static string Fichier(string nom) => Path.Combine(Dossiers.App, nom);
+
+    [Fact]
+    public void LeDemarrageSuitLeCompte()
+    {
+        Banc.Vider();
+        using var nuage = new Nuage();
+        using (var f = Fenetre.Ouvrir())
+        {
+            Fenetre.Attendre(() => f.Source.EndsWith("/connexion"), "sans session : la connexion");
+            Nuage.Connecter(f, "invite");
+        }
+        using (var f = Fenetre.Ouvrir())
+        {
+            Assert.Contains("ni la console concepteur", f.Repondre("OK"));
+            Fenetre.Attendre(() => f.Source.EndsWith("/studio") && f.Page.Contains("aucun Écrin"), "ni l'un ni l'autre : la page du cloud");
+            Nuage.Connecter(f, "marc");
+        }
+        using (var f = Fenetre.Ouvrir())
+        {
+            Fenetre.Attendre(() => f.Page.Contains("Mes Écrins — Maison Orlane"), "studio : Mes Écrins");
+        }
+    }
+
+    [Fact]
+    public void LeBadgeEtLeParcGardesServentHorsLigne()
+    {
+        Banc.Vider();
+        using (var nuage = new Nuage())
+        {
+            using (var f = Fenetre.Ouvrir()) { Nuage.Connecter(f, "marc"); }
+            using (var f = Fenetre.Ouvrir())
+            {
+                Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge et parc gardés");
+            }
+        }
+        using (var f = Fenetre.Ouvrir())
+        {
+            Fenetre.Attendre(() => f.Page.Contains("Accès local valable jusqu'au"), "badge valable");
+            Assert.Contains("Maison Orlane", f.Page);
+            Assert.Contains("NVX-2041-A7 · hors de ce réseau", f.Page);
+            Assert.Contains("liste du ", f.Page);
+        }
+        new Habilitation(Dossiers.App).Enregistrer(new Badge("perime", DateTimeOffset.UtcNow.AddHours(-2).ToUnixTimeSeconds(), "Maison Orlane"));
+        using (var f = Fenetre.Ouvrir())
+        {
+            Fenetre.Attendre(() => f.Page.Contains("Habilitation locale expirée le"), "badge expiré");
+            f.Saisir("dallezo://ouvrir?serie=NVX-2041-A7");
+            Assert.Contains("introuvable", f.Repondre("OK"));
+        }
+    }
+
+    [Fact]
+    public void UnCompteSansStudioOuUnAutreCompteEffaceLeBadge()
+    {
+        Banc.Vider();
+        using var nuage = new Nuage();
+        using (var f = Fenetre.Ouvrir()) { Nuage.Connecter(f, "marc"); }
+        using (var f = Fenetre.Ouvrir())
+        {
+            Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge gardé");
+            Nuage.Connecter(f, "invite");
+        }
+        using (var f = Fenetre.Ouvrir())
+        {
+            f.Repondre("OK");
+            Fenetre.Attendre(() => !File.Exists(Fichier("habilitation.json")) && !File.Exists(Fichier("parc.json")), "badge et parc effacés");
+        }
+    }
+
+    [Fact]
+    public void LaPageHorsLigneRevientAuCloudQuandIlRepond()
+    {
+        Banc.Vider();
+        using var f = Fenetre.Ouvrir();
+        Fenetre.Attendre(() => f.Source.Contains("/hors-ligne.html"), "hors ligne");
+        using var nuage = new Nuage();
+        Fenetre.Attendre(() => f.Source.EndsWith("/connexion"), "réessai automatique", 30);
+        Assert.Contains("réseau revenu", File.ReadAllText(Fichier("journal.log")));
+    }
+
+    [Fact]
+    public void LaPageDuTunnelRecoitUnJetonNeuf()
+    {
+        Banc.Vider();
+        using var nuage = new Nuage();
+        using var f = Fenetre.Ouvrir();
+        Nuage.Connecter(f, "marc");
+        f.Saisir("/studio/site/3f2b8c1e-5d7a-4e19-9c3b-2a6f0d8e4b17/configurer?serie=NVX-2041-A7");
+        Fenetre.Attendre(() => f.Source.StartsWith("https://b-nvx-2041-a7.box.boitier.example/"), "page du tunnel");
+        f.Saisir("{\"norvenix\":\"session\",\"corps\":\"expiree\"}");
+        Fenetre.Attendre(() => System.Text.RegularExpressions.Regex.IsMatch(f.Statut, "norvenixRenouvelerSession\\(\"[0-9a-f]{32}\"\\)"), "jeton rendu");
+    }
+
+    [Fact]
+    public void LesReglesDeNavigationTriTelechargementsLiensEtFichiers()
+    {
+        Banc.Vider();
+        using var nuage = new Nuage();
+        using var f = Fenetre.Ouvrir();
+        Nuage.Connecter(f, "marc");
+        var dossier = Dossiers.Telechargements();
+        var attendu = ClientCloud.CheminLibre(dossier, "guide-installation.pdf");
+        f.Saisir("/studio/notices/guide-installation.pdf");
+        Fenetre.Attendre(() => File.Exists(attendu), "notice enregistrée");
+        Fenetre.Attendre(() => f.Bandeau.Contains("Enregistré dans Téléchargements : " + Path.GetFileName(attendu)), "bandeau");
+        File.Delete(attendu);
+        foreach (var refuse in new[] { "https://fournisseur.example/ecrin", "file:///etc/passwd", "javascript:alert(1)" })
+        {
+            f.Saisir(refuse);
+            Fenetre.Attendre(() => File.ReadAllText(Fichier("journal.log")).Contains("page → " + refuse.Split('(')[0]), refuse);
+        }
+        Assert.EndsWith("/studio", f.Source);
+    }
+
+    [Fact]
+    public void LaDeconnexionEffaceBadgeParcEtCookies()
+    {
+        Banc.Vider();
+        using var nuage = new Nuage();
+        using (var f = Fenetre.Ouvrir()) { Nuage.Connecter(f, "marc"); }
+        using (var f = Fenetre.Ouvrir())
+        {
+            Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge gardé");
+            f.Menu("Se déconnecter");
+            Fenetre.Attendre(() => f.Source.EndsWith("/connexion"), "retour à la connexion");
+            Assert.False(File.Exists(Fichier("habilitation.json")));
+            Assert.False(File.Exists(Fichier("parc.json")));
+            Assert.Equal("", File.ReadAllText(Path.Combine(Dossiers.Moteur, "cookies.txt")));
+        }
+    }
+
+    [Fact]
+    public void LesMenus()
+    {
+        Banc.Vider();
+        using var nuage = new Nuage();
+        var f = Fenetre.Ouvrir();
+        Nuage.Connecter(f, "marc");
+        f.Menu("Imprimer…");
+        Fenetre.Attendre(() => f.Statut == "window.print()", "impression");
+        f.Menu("Notices");
+        Fenetre.Attendre(() => f.Source.EndsWith("/studio#notices"), "notices");
+        f.Saisir("/studio/site/00000000-0000-0000-0000-000000000000/configurer");
+        Fenetre.Attendre(() => f.Page.Contains("Introuvable"), "autre page");
+        f.Menu("Retour");
+        Fenetre.Attendre(() => f.Source.EndsWith("/studio#notices"), "retour");
+        f.Menu("Mes Écrins");
+        Fenetre.Attendre(() => f.Source.EndsWith("/studio"), "Mes Écrins");
+        f.Menu("Actualiser");
+        Fenetre.Attendre(() => File.ReadAllText(Fichier("journal.log")).Split('\n').Count(l => l.EndsWith("page → " + Regles.UrlStudio)) >= 3, "actualisé");
+        f.Menu("À propos d'Écrin Studio");
+        Assert.Contains("remplaçant", f.Repondre("OK"));
+        f.Menu("Quitter");
+        Fenetre.Attendre(() => !f.Ouverte, "fermée");
+    }
+}
