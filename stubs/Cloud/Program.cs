@@ -1,6 +1,7 @@
 // Remplaçant du cloud Écrin, qui ne peut pas être joint d'ici : pro., auth. et www.boitier.example,
 // www.studio-updates.example et les tunnels b-<serie>.box.boitier.example. Un petit serveur
-// ASP.NET Core, état en mémoire semé de graine.json ; chaque réponse se calcule de cet état et de
+// ASP.NET Core, état en mémoire semé de graine.json (avec la part de l'exploitant : console,
+// registre, fabrication, fiches d'étiquette et livret) ; chaque réponse se calcule de cet état et de
 // la demande. La connexion (un service d'identité) n'est qu'une liste des comptes de la graine.
 //
 //   Cloud [--https 443 --pem cloud.pem] [--http PORT] [--installateur FICHIER.exe --version V]
@@ -134,6 +135,61 @@ app.MapGet("/studio/maj/windows.json", () =>
 app.MapGet("/studio/maj/{nom}", (string nom) =>
     Argument("installateur") is { } f && Path.GetFileName(f) == nom ? Results.File(Path.GetFullPath(f), "application/octet-stream", nom) : Results.NotFound());
 
+// L'exploitant : la console, le registre de l'atelier, la fabrication, les fiches d'étiquette et le livret.
+bool Exploitant(Compte k) => k.Exploitant;
+Ecrin? Trouver(string id) => parc.ToList().FirstOrDefault(e => e.Id == id);
+string NouveauCode(Ecrin e)
+{
+    var code = string.Join("-", Enumerable.Range(0, 3).Select(_ => Convert.ToHexString(RandomNumberGenerator.GetBytes(2))));
+    e.Empreinte = Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(code)));
+    return code;
+}
+bool CodeValable(Ecrin e, string? code)
+    => code is not null && e.Empreinte == Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(code)));
+IResult Fiche(HttpContext c, Ecrin e, string code) => Html($"Étiquette {e.Serie}",
+    $"<h1>Étiquette de l'Écrin {e.Serie}</h1><p class=\"etiquette\">{e.Nom} — série {e.Serie} — code {code}</p>"
+    + $"<form method=\"post\" action=\"{c.Request.Scheme}://{c.Request.Host}/admin/box/{e.Id}/livret\"><input type=\"hidden\" name=\"code\" value=\"{code}\">"
+    + "<button>Télécharger le livret (PDF)</button></form>");
+
+app.MapGet("/admin", (HttpContext c) => Page(c, Exploitant, k => Html("Console d'exploitation",
+    "<h1>Console d'exploitation</h1><ul>" + string.Concat(parc.ToList().Select(e =>
+        $"<li><a href=\"/admin/box/{e.Id}\">{e.Serie}</a> {e.Nom} ({e.Statut})</li>")) + "</ul>")));
+
+app.MapGet("/admin/api/parc", (HttpContext c) => Api(c, Exploitant, k =>
+    Results.Json(new { ecrins = parc.ToList().Select(e => new { id = e.Id, serie = e.Serie, statut = e.Statut }) })));
+
+app.MapPost("/admin/api/fabriquer", (HttpContext c, Fabrique f) => Api(c, Exploitant, k =>
+{
+    if (string.IsNullOrWhiteSpace(f.Identifiant)) { return Results.BadRequest(); }
+    var serie = "NVX-" + DateTime.UtcNow.ToString("yyMM") + "-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(1));
+    var e = new Ecrin(Guid.NewGuid().ToString(), "Écrin " + serie, serie, "2.3.0") { Statut = "en_stock", SiteId = Guid.NewGuid().ToString() };
+    var code = NouveauCode(e);
+    lock (parc) { parc.Add(e); }
+    Console.WriteLine($"fabriqué : {serie} pour {f.Identifiant}");
+    return Results.Json(new { serie, jeton = Aleatoire(), code, site_id = e.SiteId, nom = e.Nom });
+}));
+
+app.MapGet("/admin/etiquette/{site}", (HttpContext c, string site, string? code) => Page(c, Exploitant, k =>
+    parc.ToList().FirstOrDefault(e => e.SiteId == site) is { } e && CodeValable(e, code)
+        ? Fiche(c, e, code!) : Html("Code refusé", "<p>Ce code d'étiquette ne vaut plus.</p>", 403)));
+
+app.MapGet("/admin/box/{id}", (HttpContext c, string id) => Page(c, Exploitant, k => Trouver(id) is not { } e
+    ? Html("Introuvable", "<p>Pas d'Écrin sous cet identifiant.</p>", 404)
+    : Html($"Fiche console {e.Serie}", $"<h1>Écrin {e.Serie}</h1><p>{e.Nom} — {e.Statut}</p>"
+        + $"<form method=\"post\" action=\"/admin/box/{e.Id}/nouveau-code\"><button>Nouvelle étiquette (nouveau code)</button></form>")));
+
+app.MapPost("/admin/box/{id}/nouveau-code", (HttpContext c, string id) => Page(c, Exploitant, k =>
+{
+    if (Trouver(id) is not { } e) { return Results.NotFound(); }
+    e.SiteId ??= Guid.NewGuid().ToString();
+    return Fiche(c, e, NouveauCode(e));
+}));
+
+app.MapPost("/admin/box/{id}/livret", (HttpContext c, string id, [Microsoft.AspNetCore.Mvc.FromForm] string? code) => Api(c, Exploitant, k =>
+    Trouver(id) is { } e && CodeValable(e, code)
+        ? Results.File(Pdf($"Livret de l'Ecrin {e.Serie} - code {code}"), "application/pdf", $"livret-{e.Serie}.pdf")
+        : Results.StatusCode(403))).DisableAntiforgery();
+
 app.Run();
 
 static string Aleatoire() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
@@ -167,7 +223,9 @@ static byte[] Pdf(string texte)
 static X509Certificate2 Certificat(params string[] noms)
 {
     using var cle = RSA.Create(2048);
-    var demande = new CertificateRequest("CN=" + noms[0], cle, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    // Un sujet neuf à chaque démarrage : Mono cherche l'émetteur par son sujet, et un certificat
+    // d'un démarrage précédent, gardé dans son magasin, le tromperait.
+    var demande = new CertificateRequest($"CN={noms[0]}, OU=remplacant {Guid.NewGuid():N}", cle, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     var san = new SubjectAlternativeNameBuilder();
     foreach (var n in noms) { san.AddDnsName(n); }
     demande.CertificateExtensions.Add(san.Build());
@@ -181,4 +239,9 @@ record Compte(string Email, bool Studio, bool Exploitant);
 record Ecrin(string Id, string Nom, string Serie, string Version)
 {
     public string Statut { get; set; } = "";
+    public string? SiteId { get; set; }
+    /// <summary>L'empreinte SHA-256 du code d'étiquette : le code lui-même n'est pas gardé.</summary>
+    public string? Empreinte { get; set; }
 }
+
+record Fabrique(string? Identifiant);

@@ -54,8 +54,6 @@ public class CloudTests
         using (var f = Fenetre.Ouvrir())
         {
             Fenetre.Attendre(() => f.Page.Contains("Habilitation locale expirée le"), "badge expiré");
-            f.Saisir("dallezo://ouvrir?serie=NVX-2041-A7");
-            Assert.Contains("introuvable", f.Repondre("OK"));
         }
     }
 

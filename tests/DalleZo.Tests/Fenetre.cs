@@ -57,9 +57,13 @@ public sealed class Fenetre : IDisposable
     public void Saisir(string texte) => Faire(() => web.Saisir(texte));
 
     /// <summary>Clique l'entrée de menu qui porte ce titre (sans « &amp; »).</summary>
-    public void Menu(string titre) => Faire(() => f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>()
+    public void Menu(string titre) => Faire(() => Entree(titre).PerformClick());
+
+    public bool MenuVisible(string titre) => Lire(() => Entree(titre).Available);
+
+    private ToolStripMenuItem Entree(string titre) => f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>()
         .SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
-        .Single(i => i.Text.Replace("&", "") == titre).PerformClick());
+        .Single(i => i.Text.Replace("&", "") == titre);
 
     /// <summary>Attend le dialogue ouvert, appuie sur <paramref name="bouton"/> et rend son texte.</summary>
     public string Repondre(string bouton)
@@ -91,22 +95,7 @@ public sealed class Fenetre : IDisposable
 /// <summary>Le remplaçant du cloud, en HTTP sur le port de DALLEZO_URL.</summary>
 public sealed class Nuage : IDisposable
 {
-    private readonly Process p;
-
-    public Nuage()
-    {
-        var sortie = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        var config = Path.GetFileName(Path.GetDirectoryName(sortie));
-        var dll = Path.GetFullPath(Path.Combine(sortie, "../../../../../stubs/Cloud/bin", config!, "net10.0/Cloud.dll"));
-        p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --http {Banc.PortCloud}") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        p.OutputDataReceived += (_, _) => { };
-        p.BeginOutputReadLine();
-        Fenetre.Attendre(() =>
-        {
-            try { using var c = new TcpClient("127.0.0.1", Banc.PortCloud); return true; }
-            catch (SocketException) { return false; }
-        }, "cloud prêt");
-    }
+    private readonly Process p = Remplacant.Lancer("Cloud", $"--http {Banc.PortCloud}", "127.0.0.1", Banc.PortCloud);
 
     /// <summary>Une session pour ce compte, ouverte dans la fenêtre comme on le fait sur la page de connexion.</summary>
     public static void Connecter(Fenetre f, string compte)
@@ -116,8 +105,51 @@ public sealed class Nuage : IDisposable
         Fenetre.Attendre(() => f.Source.EndsWith("/studio") || f.Source.EndsWith("/studio/"), "connecté");
     }
 
+    public void Dispose() => Remplacant.Arreter(p);
+}
+
+/// <summary>
+/// Deux boxes (stubs/Box) dans l'espace réseau que .ci/run prépare : celle du parc (NVX-2041-B3)
+/// en 10.77.0.2, une neuve en 10.77.0.3.
+/// </summary>
+public sealed class Boxes : IDisposable
+{
+    public const string DuParc = "10.77.0.2:8000", Neuve = "10.77.0.3:8000";
+
+    private readonly Process parc = Remplacant.Lancer("Box", "--adresse 10.77.0.2 --serie NVX-2041-B3 --nom Atelier --empreinte b3a1c7e2", "10.77.0.2", 8000);
+    private readonly Process neuve = Remplacant.Lancer("Box", "--adresse 10.77.0.3 --empreinte 5e1f0a2c", "10.77.0.3", 8000);
+
+    public void ArreterLaBoxDuParc() => Remplacant.Arreter(parc);
+
     public void Dispose()
     {
+        Remplacant.Arreter(parc);
+        Remplacant.Arreter(neuve);
+    }
+}
+
+internal static class Remplacant
+{
+    public static Process Lancer(string nom, string arguments, string hote, int port)
+    {
+        var sortie = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var config = Path.GetFileName(Path.GetDirectoryName(sortie));
+        var dll = Path.GetFullPath(Path.Combine(sortie, "../../../../../stubs", nom, "bin", config!, "net10.0", nom + ".dll"));
+        var (fichier, debut) = hote == "127.0.0.1" ? ("dotnet", "") : ("ip", "netns exec dallezo-essai-boxes dotnet ");
+        var p = Process.Start(new ProcessStartInfo(fichier, $"{debut}\"{dll}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        p.OutputDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        Fenetre.Attendre(() =>
+        {
+            try { using var c = new TcpClient(hote, port); return true; }
+            catch (SocketException) { return false; }
+        }, nom + " prêt");
+        return p;
+    }
+
+    public static void Arreter(Process p)
+    {
+        if (p.HasExited) { return; }
         p.Kill();
         p.WaitForExit();
     }
