@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.WinForms;
 public class WebView2 : Control
 {
     private readonly TextBox ligne = new() { Dock = DockStyle.Top };
-    private readonly TextBox document = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+    private readonly TextBox document = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
     private readonly Label statut = new() { Dock = DockStyle.Bottom, Height = 22, AutoEllipsis = true, UseMnemonic = false };
 
     public WebView2()
@@ -24,6 +24,13 @@ public class WebView2 : Control
             e.SuppressKeyPress = true;
             Saisir(ligne.Text.Trim());
         };
+    }
+
+    /// <summary>La source entre la ligne de saisie et la ligne d'état (le Fill de Mono la laisse parfois à une ligne).</summary>
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+        base.OnLayout(levent);
+        document.SetBounds(0, ligne.Bottom, ClientSize.Width, Math.Max(0, statut.Top - ligne.Bottom));
     }
 
     public CoreWebView2 CoreWebView2 { get; private set; } = null!;

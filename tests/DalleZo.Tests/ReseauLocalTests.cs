@@ -71,16 +71,23 @@ public class ReseauLocalTests
         }
     }
 
+    /// <summary>Un PC neuf, la session de l'exploitant, la fenêtre rouverte sur l'Atelier.</summary>
+    private static Fenetre AtelierDeLExploitant()
+    {
+        Banc.Vider();
+        using (var f0 = Fenetre.Ouvrir()) { Nuage.Connecter(f0, "claire"); }
+        var f = Fenetre.Ouvrir();
+        Fenetre.Attendre(() => f.MenuVisible("Atelier"), "Atelier pour l'exploitant");
+        f.Menu("Atelier");
+        return f;
+    }
+
     [Fact]
     public async Task LAtelierFabriqueLaBoxNeuveEtGardeSaFiche()
     {
-        Banc.Vider();
         using var boxes = new Boxes();
         using var nuage = new Nuage();
-        using (var f0 = Fenetre.Ouvrir()) { Nuage.Connecter(f0, "claire"); }
-        using var f = Fenetre.Ouvrir();
-        Fenetre.Attendre(() => f.MenuVisible("Atelier"), "Atelier pour l'exploitant");
-        f.Menu("Atelier");
+        using var f = AtelierDeLExploitant();
         Fenetre.Attendre(() => f.Page.Contains("à fabriquer") && f.Page.Contains("fabriqué, en stock"), "réseau et registre");
         f.Saisir($"{{\"geste\":\"fabriquer\",\"cle\":\"{Boxes.Neuve}\"}}");
         Fenetre.Attendre(() => f.Source.Contains("/admin/etiquette/") && f.Page.Contains("code "), "fiche d'étiquette");
@@ -104,13 +111,9 @@ public class ReseauLocalTests
     [Fact]
     public void LAtelierRefaitLEtiquetteOuvreLaConsoleEtRelitLeRegistre()
     {
-        Banc.Vider();
         using var boxes = new Boxes();
         using var nuage = new Nuage();
-        using (var f0 = Fenetre.Ouvrir()) { Nuage.Connecter(f0, "claire"); }
-        using var f = Fenetre.Ouvrir();
-        Fenetre.Attendre(() => f.MenuVisible("Atelier"), "Atelier pour l'exploitant");
-        f.Menu("Atelier");
+        using var f = AtelierDeLExploitant();
         Fenetre.Attendre(() => f.Page.Contains("data-geste=\"refaire\""), "Refaire l'étiquette");
         var lectures = Trace().Split('\n').Count(l => l.Contains("req → GET") && l.Contains("/admin/api/parc"));
         var avant = f.Source;
