@@ -148,17 +148,21 @@ public class CoreWebView2CookieManager
         if (dossier is null) { return; }
         fichier = Path.Combine(dossier, "cookies.txt");
         if (!File.Exists(fichier)) { return; }
-        foreach (var ligne in File.ReadAllLines(fichier)) { Garder(ligne.Split(new[] { ' ' }, 2)); }
+        foreach (var ligne in File.ReadAllLines(fichier))
+        {
+            var espace = ligne.IndexOf(' ');
+            Garder(ligne[..espace], ligne[(espace + 1)..]);
+        }
     }
 
     internal CookieContainer Boite { get; private set; } = new();
 
     /// <summary>Un Set-Cookie reçu pour une adresse : dans la boîte et sur le disque.</summary>
-    internal void Garder(params string[] adresseEtEntete)
+    internal void Garder(string adresse, string entete)
     {
-        try { Boite.SetCookies(new Uri(adresseEtEntete[0]), adresseEtEntete[1]); }
+        try { Boite.SetCookies(new Uri(adresse), entete); }
         catch (CookieException) { return; }
-        recus.Add(string.Join(" ", adresseEtEntete));
+        recus.Add(adresse + " " + entete);
         Enregistrer();
     }
 

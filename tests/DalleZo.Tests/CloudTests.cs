@@ -9,6 +9,16 @@ public class CloudTests
 
     private static string Fichier(string nom) => Path.Combine(Dossiers.App, nom);
 
+    /// <summary>Un PC neuf, la session d'un compte studio, la fenêtre rouverte une fois badge et parc gardés.</summary>
+    private static Fenetre StudioAvecBadgeEtParc()
+    {
+        Banc.Vider();
+        using (var f0 = Fenetre.Ouvrir()) { Nuage.Connecter(f0, "marc"); }
+        var f = Fenetre.Ouvrir();
+        Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge et parc gardés");
+        return f;
+    }
+
     [Fact]
     public void LeDemarrageSuitLeCompte()
     {
@@ -34,15 +44,8 @@ public class CloudTests
     [Fact]
     public void LeBadgeEtLeParcGardesServentHorsLigne()
     {
-        Banc.Vider();
         using (var nuage = new Nuage())
-        {
-            using (var f = Fenetre.Ouvrir()) { Nuage.Connecter(f, "marc"); }
-            using (var f = Fenetre.Ouvrir())
-            {
-                Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge et parc gardés");
-            }
-        }
+        using (StudioAvecBadgeEtParc()) { }
         using (var f = Fenetre.Ouvrir())
         {
             Fenetre.Attendre(() => f.Page.Contains("Accès local valable jusqu'au"), "badge valable");
@@ -60,14 +63,8 @@ public class CloudTests
     [Fact]
     public void UnCompteSansStudioOuUnAutreCompteEffaceLeBadge()
     {
-        Banc.Vider();
         using var nuage = new Nuage();
-        using (var f = Fenetre.Ouvrir()) { Nuage.Connecter(f, "marc"); }
-        using (var f = Fenetre.Ouvrir())
-        {
-            Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge gardé");
-            Nuage.Connecter(f, "invite");
-        }
+        using (var f = StudioAvecBadgeEtParc()) { Nuage.Connecter(f, "invite"); }
         using (var f = Fenetre.Ouvrir())
         {
             f.Repondre("OK");
@@ -123,12 +120,9 @@ public class CloudTests
     [Fact]
     public void LaDeconnexionEffaceBadgeParcEtCookies()
     {
-        Banc.Vider();
         using var nuage = new Nuage();
-        using (var f = Fenetre.Ouvrir()) { Nuage.Connecter(f, "marc"); }
-        using (var f = Fenetre.Ouvrir())
+        using (var f = StudioAvecBadgeEtParc())
         {
-            Fenetre.Attendre(() => File.Exists(Fichier("habilitation.json")) && File.Exists(Fichier("parc.json")), "badge gardé");
             f.Menu("Se déconnecter");
             Fenetre.Attendre(() => f.Source.EndsWith("/connexion"), "retour à la connexion");
             Assert.False(File.Exists(Fichier("habilitation.json")));
