@@ -13,14 +13,24 @@ public sealed class Journal(string dossier)
 
     public void Ecrire(string texte)
     {
-        var ligne = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture)
-            + "  " + texte + Environment.NewLine;
+        Ajouter(Chemin, DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture)
+            + "  " + texte + Environment.NewLine);
+    }
+
+    /// <summary>
+    /// Ajoute le texte au bout du fichier (journal, trace), sans fermer la porte à qui le lit en
+    /// même temps : sous Mono, un ajout refusé pour partage perdrait la ligne.
+    /// </summary>
+    internal static void Ajouter(string chemin, string texte)
+    {
         lock (Verrou)
         {
             try
             {
-                Directory.CreateDirectory(dossier);
-                File.AppendAllText(Chemin, ligne);
+                Directory.CreateDirectory(Path.GetDirectoryName(chemin)!);
+                using var flux = new FileStream(chemin, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                var octets = System.Text.Encoding.UTF8.GetBytes(texte);
+                flux.Write(octets, 0, octets.Length);
             }
             catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
         }

@@ -6,8 +6,6 @@ namespace DalleZo;
 /// <summary>La trace des appels au cloud (trace.log dans Dossiers.App) : requête, réponse, échec.</summary>
 public static class Trace
 {
-    private static readonly object Verrou = new();
-
     public static string Chemin => Path.Combine(Dossiers.App, "trace.log");
 
     public static void Req(string methode, string adresse, object? entetes) =>
@@ -17,16 +15,6 @@ public static class Trace
     public static void Res(HttpStatusCode statut, string adresse, string corps) =>
         LogHote("res ← " + (int)statut + " " + adresse + "  " + corps + "\n");
 
-    public static void LogHote(string texte)
-    {
-        lock (Verrou)
-        {
-            try
-            {
-                Directory.CreateDirectory(Dossiers.App);
-                File.AppendAllText(Chemin, DateTimeOffset.Now.ToString("HH:mm:ss.fff ", System.Globalization.CultureInfo.InvariantCulture) + texte);
-            }
-            catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
-        }
-    }
+    public static void LogHote(string texte) =>
+        Journal.Ajouter(Chemin, DateTimeOffset.Now.ToString("HH:mm:ss.fff ", System.Globalization.CultureInfo.InvariantCulture) + texte);
 }

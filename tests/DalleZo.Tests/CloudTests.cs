@@ -80,7 +80,7 @@ public class CloudTests
         Fenetre.Attendre(() => f.Source.Contains("/hors-ligne.html"), "hors ligne");
         using var nuage = new Nuage();
         Fenetre.Attendre(() => f.Source.EndsWith("/connexion"), "réessai automatique", 30);
-        Assert.Contains("réseau revenu", File.ReadAllText(Fichier("journal.log")));
+        Assert.Contains("réseau revenu", Banc.Lire(Fichier("journal.log")));
     }
 
     [Fact]
@@ -112,7 +112,7 @@ public class CloudTests
         foreach (var refuse in new[] { "https://fournisseur.example/ecrin", "file:///etc/passwd", "javascript:alert(1)" })
         {
             f.Saisir(refuse);
-            Fenetre.Attendre(() => File.ReadAllText(Fichier("journal.log")).Contains("page → " + refuse.Split('(')[0]), refuse);
+            Fenetre.Attendre(() => Banc.Lire(Fichier("journal.log")).Contains("page → " + refuse.Split('(')[0]), refuse);
         }
         Assert.EndsWith("/studio", f.Source);
     }
@@ -149,7 +149,7 @@ public class CloudTests
         f.Menu("Mes Écrins");
         Fenetre.Attendre(() => f.Source.EndsWith("/studio"), "Mes Écrins");
         f.Menu("Actualiser");
-        Fenetre.Attendre(() => File.ReadAllText(Fichier("journal.log")).Split('\n').Count(l => l.EndsWith("page → " + Regles.UrlStudio)) >= 3, "actualisé");
+        Fenetre.Attendre(() => Banc.Lire(Fichier("journal.log")).Split('\n').Count(l => l.EndsWith("page → " + Regles.UrlStudio)) >= 3, "actualisé");
         f.Menu("À propos d'Écrin Studio");
         Assert.Contains("remplaçant", f.Repondre("OK"));
         f.Menu("Quitter");

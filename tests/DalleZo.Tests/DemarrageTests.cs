@@ -20,8 +20,8 @@ public class DemarrageTests
             var avant = f.Source;
             f.Saisir("{\"geste\":\"actualiser\"}");
             Fenetre.Attendre(() => f.Source != avant && f.Source.Contains("/hors-ligne.html?v="), "page régénérée");
-            Assert.Contains("cloud injoignable au lancement (0)", File.ReadAllText(Path.Combine(Dossiers.App, "journal.log")));
-            Assert.Contains($"localhost:{Banc.PortCloud}/api/moi", File.ReadAllText(Path.Combine(Dossiers.App, "trace.log")));
+            Assert.Contains("cloud injoignable au lancement (0)", Banc.Lire(Path.Combine(Dossiers.App, "journal.log")));
+            Assert.Contains($"localhost:{Banc.PortCloud}/api/moi", Banc.Lire(Path.Combine(Dossiers.App, "trace.log")));
         }
         Assert.True(File.Exists(Path.Combine(Dossiers.App, "fenetre.json")));
     }

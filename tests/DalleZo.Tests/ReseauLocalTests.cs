@@ -14,7 +14,7 @@ public class ReseauLocalTests
 
     private const string IdDuParc = "8a91d4f0-2c6e-4b3a-b7d5-e0f1c2a39b84";
 
-    private static string Trace() => File.ReadAllText(Path.Combine(Dossiers.App, "trace.log"));
+    private static string Trace() => Banc.Lire(Path.Combine(Dossiers.App, "trace.log"));
 
     [Fact]
     public void LeChercheurTrouveLesBoxesEtOublieCelleQuiSeTait()
