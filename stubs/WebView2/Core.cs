@@ -246,9 +246,18 @@ public class CoreWebView2
         if (CanGoBack) { _ = Charger(historique[historique.Count - 2], CoreWebView2NavigationKind.BackOrForward); }
     }
 
-    /// <summary>Un geste de la page : un message, un lien en nouvelle fenêtre (« + »), ou un lien suivi.</summary>
+    /// <summary>Un geste de la page : un message, une demande de permission (« ? »), un lien en nouvelle fenêtre (« + »), ou un lien suivi.</summary>
     internal void Geste(string texte)
     {
+        if (texte.StartsWith("?", StringComparison.Ordinal))
+        {
+            if (!Enum.TryParse<CoreWebView2PermissionKind>(texte.Substring(1).Trim(), out var kind)) { return; }
+            var demande = new CoreWebView2PermissionRequestedEventArgs(Source, kind);
+            PermissionRequested?.Invoke(this, demande);
+            statut($"permission {kind} → {demande.State}");
+            Console.WriteLine($"permission {kind} → {demande.State} : {Source}");
+            return;
+        }
         if (texte.StartsWith("{", StringComparison.Ordinal))
         {
             if (Settings.IsWebMessageEnabled) { WebMessageReceived?.Invoke(this, new(Source, texte)); }

@@ -109,10 +109,14 @@ public class CloudTests
         Fenetre.Attendre(() => File.Exists(attendu), "notice enregistrée");
         Fenetre.Attendre(() => f.Bandeau.Contains("Enregistré dans Téléchargements : " + Path.GetFileName(attendu)), "bandeau");
         File.Delete(attendu);
+        // Le gestionnaire du test vient après celui du programme : il voit sa décision.
+        var annulee = new Dictionary<string, bool>();
+        f.Faire(() => f.Moteur.NavigationStarting += (_, e) => annulee[e.Uri] = e.Cancel);
         foreach (var refuse in new[] { "https://fournisseur.example/ecrin", "file:///etc/passwd", "javascript:alert(1)" })
         {
             f.Saisir(refuse);
-            Fenetre.Attendre(() => Banc.Lire(Fichier("journal.log")).Contains("page → " + refuse.Split('(')[0]), refuse);
+            Fenetre.Attendre(() => f.Lire(() => annulee.ContainsKey(refuse)), refuse);
+            Assert.True(f.Lire(() => annulee[refuse]), refuse + " annulé");
         }
         Assert.EndsWith("/studio", f.Source);
     }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
@@ -47,6 +48,7 @@ public sealed class Fenetre : IDisposable
     /// <summary>Un geste, sans attendre : il peut ouvrir un dialogue modal.</summary>
     public void Faire(Action a) => Fil.BeginInvoke(a);
 
+    public CoreWebView2 Moteur => web.CoreWebView2;
     public string Source => Lire(() => web.CoreWebView2.Source);
     public string Page => Lire(() => string.Join("\n", web.Controls.OfType<TextBox>().Select(t => t.Text)));
     public string Statut => Lire(() => web.Controls.OfType<Label>().Single().Text);
