@@ -74,7 +74,8 @@ public sealed class Fenetre : IDisposable
         Attendre(() => (d = Lire(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != f && x.Visible))) is not null, "dialogue ouvert");
         var texte = Lire(() => string.Join("\n", Tous(d!).OfType<Label>().Select(l => l.Text)));
         Faire(() => Tous(d!).OfType<Button>().Single(b => b.Text == bouton).PerformClick());
-        Attendre(() => Lire(() => d!.IsDisposed || !d.Visible), "dialogue fermé");
+        // Libéré, pas seulement caché : ShowDialog est revenu, le geste suivant ne tombe pas dans sa boucle.
+        Attendre(() => Lire(() => d!.IsDisposed), "dialogue fermé");
         return texte;
     }
 
