@@ -24,7 +24,7 @@ public sealed class Habilitation(string dossier)
     public DateTimeOffset? Expire => Badge is { } b ? DateTimeOffset.FromUnixTimeSeconds(b.Expire) : null;
 
     /// <summary>Un badge dont l'échéance est encore à venir.</summary>
-    public bool Valide => Expire is { } e && e > DateTimeOffset.UtcNow;
+    public bool Valide => Jeton is not null;
 
     /// <summary>Le jeton, seulement tant que le badge est valable.</summary>
     public string? Jeton => Badge is { } b && DateTimeOffset.FromUnixTimeSeconds(b.Expire) > DateTimeOffset.UtcNow ? b.Jeton : null;

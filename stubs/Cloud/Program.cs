@@ -108,7 +108,7 @@ app.MapGet("/studio/api/parc", (HttpContext c) => Api(c, k => k.Studio || k.Expl
 
 app.MapGet("/studio/site/{id}/configurer", (HttpContext c, string id) => Page(c, k => k.Studio, k =>
 {
-    if (parc.ToList().FirstOrDefault(e => e.Id == id) is not { } e) { return Html("Introuvable", "<p>Cet Écrin n'est pas dans votre parc.</p>", 404); }
+    if (Trouver(id) is not { } e) { return Html("Introuvable", "<p>Cet Écrin n'est pas dans votre parc.</p>", 404); }
     var jeton = Aleatoire();
     tunnels[jeton] = e.Serie;
     return Results.Redirect($"https://b-{e.Serie.ToLowerInvariant()}.box.boitier.example/studio/session?jeton={jeton}");
@@ -141,11 +141,10 @@ Ecrin? Trouver(string id) => parc.ToList().FirstOrDefault(e => e.Id == id);
 string NouveauCode(Ecrin e)
 {
     var code = string.Join("-", Enumerable.Range(0, 3).Select(_ => Convert.ToHexString(RandomNumberGenerator.GetBytes(2))));
-    e.Empreinte = Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(code)));
+    e.Empreinte = Empreinte(code);
     return code;
 }
-bool CodeValable(Ecrin e, string? code)
-    => code is not null && e.Empreinte == Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(code)));
+bool CodeValable(Ecrin e, string? code) => code is not null && e.Empreinte == Empreinte(code);
 IResult Fiche(HttpContext c, Ecrin e, string code) => Html($"Étiquette {e.Serie}",
     $"<h1>Étiquette de l'Écrin {e.Serie}</h1><p class=\"etiquette\">{e.Nom} — série {e.Serie} — code {code}</p>"
     + $"<form method=\"post\" action=\"{c.Request.Scheme}://{c.Request.Host}/admin/box/{e.Id}/livret\"><input type=\"hidden\" name=\"code\" value=\"{code}\">"
@@ -193,6 +192,8 @@ app.MapPost("/admin/box/{id}/livret", (HttpContext c, string id, [Microsoft.AspN
 app.Run();
 
 static string Aleatoire() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+
+static string Empreinte(string code) => Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(code)));
 
 static IResult Html(string titre, string corps, int statut = 200) => Results.Content(
     $"<!doctype html><html lang=\"fr\"><head><meta charset=\"utf-8\"><title>{titre}</title></head><body>{corps}</body></html>",

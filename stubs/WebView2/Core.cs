@@ -254,8 +254,9 @@ public class CoreWebView2
             if (!Enum.TryParse<CoreWebView2PermissionKind>(texte.Substring(1).Trim(), out var kind)) { return; }
             var demande = new CoreWebView2PermissionRequestedEventArgs(Source, kind);
             PermissionRequested?.Invoke(this, demande);
-            statut($"permission {kind} → {demande.State}");
-            Console.WriteLine($"permission {kind} → {demande.State} : {Source}");
+            var reponse = $"permission {kind} → {demande.State}";
+            statut(reponse);
+            Console.WriteLine(reponse + " : " + Source);
             return;
         }
         if (texte.StartsWith("{", StringComparison.Ordinal))
