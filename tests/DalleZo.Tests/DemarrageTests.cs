@@ -21,7 +21,7 @@ public class DemarrageTests
             f.Saisir("{\"geste\":\"actualiser\"}");
             Fenetre.Attendre(() => f.Source != avant && f.Source.Contains("/hors-ligne.html?v="), "page régénérée");
             Assert.Contains("cloud injoignable au lancement (0)", Banc.Lire(Path.Combine(Dossiers.App, "journal.log")));
-            Assert.Contains($"localhost:{Banc.PortCloud}/api/moi", Banc.Lire(Path.Combine(Dossiers.App, "trace.log")));
+            Assert.Contains($"localhost:{Banc.PortCloud}/api/moi", Banc.Lire(Trace.Chemin));
         }
         Assert.True(File.Exists(Path.Combine(Dossiers.App, "fenetre.json")));
     }

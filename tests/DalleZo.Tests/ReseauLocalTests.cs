@@ -14,7 +14,7 @@ public class ReseauLocalTests
 
     private const string IdDuParc = "8a91d4f0-2c6e-4b3a-b7d5-e0f1c2a39b84";
 
-    private static string Trace() => Banc.Lire(Path.Combine(Dossiers.App, "trace.log"));
+    private static string Trace() => Banc.Lire(DalleZo.Trace.Chemin);
 
     [Fact]
     public void LeChercheurTrouveLesBoxesEtOublieCelleQuiSeTait()
@@ -115,10 +115,11 @@ public class ReseauLocalTests
         using var nuage = new Nuage();
         using var f = AtelierDeLExploitant();
         Fenetre.Attendre(() => f.Page.Contains("data-geste=\"refaire\""), "Refaire l'étiquette");
-        var lectures = Trace().Split('\n').Count(l => l.Contains("req → GET") && l.Contains("/admin/api/parc"));
+        int LecturesDuRegistre() => Trace().Split('\n').Count(l => l.Contains("req → GET") && l.Contains("/admin/api/parc"));
+        var lectures = LecturesDuRegistre();
         var avant = f.Source;
         f.Saisir("{\"geste\":\"actualiser\"}");
-        Fenetre.Attendre(() => Trace().Split('\n').Count(l => l.Contains("req → GET") && l.Contains("/admin/api/parc")) > lectures, "registre relu");
+        Fenetre.Attendre(() => LecturesDuRegistre() > lectures, "registre relu");
         Fenetre.Attendre(() => f.Source != avant && f.Page.Contains("data-geste=\"refaire\""), "box retrouvée");
         f.Saisir($"{{\"geste\":\"refaire\",\"cle\":\"{Boxes.DuParc}\"}}");
         Assert.Contains("Refaire l'étiquette de Atelier", f.Repondre("Ouvrir la fiche console"));

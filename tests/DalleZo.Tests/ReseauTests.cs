@@ -17,7 +17,7 @@ public class ReseauTests
         Assert.Equal("connexion requise", refuse.Texte);
         Assert.Equal(503, (await cloud.Get(Banc.RepondreUneFois(503, "panne"), TimeSpan.FromSeconds(5))).Statut);
         Assert.Equal(0, (await cloud.Get(new Uri($"http://localhost:{Banc.PortFerme}/api/moi"), TimeSpan.FromSeconds(5))).Statut);
-        var trace = Banc.Lire(Path.Combine(Dossiers.App, "trace.log"));
+        var trace = Banc.Lire(Trace.Chemin);
         Assert.Contains("Bearer ***", trace);
         Assert.DoesNotContain("abc", trace);
     }
