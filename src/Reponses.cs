@@ -101,13 +101,13 @@ public sealed class ClientCloud : IDisposable
             // the same expiry token.
             using var r = await http.SendAsync(m, HttpCompletionOption.ResponseHeadersRead, expire.Token).ConfigureAwait(false);
             // The handler does not follow redirects, so the caller gets the status and Location
-            // with an empty body.
+            // (a relative one resolved against the address of the request) with an empty body.
             if (r.StatusCode is HttpStatusCode.Moved or HttpStatusCode.Redirect
                 or HttpStatusCode.RedirectKeepVerb or HttpStatusCode.TemporaryRedirect
                 or (HttpStatusCode)308)
             {
                 Trace.Res(r.StatusCode, parcours, "[redirection]");
-                return new((int)r.StatusCode, [], null, null, r.Headers.Location);
+                return new((int)r.StatusCode, [], null, null, r.Headers.Location is { } cible ? new Uri(m.RequestUri, cible) : null);
             }
             using Stream flux = await r.Content.ReadAsStreamAsync(expire.Token).ConfigureAwait(false);
             using MemoryStream tampon = new();
@@ -173,9 +173,10 @@ public sealed class ClientCloud : IDisposable
             || (racine.Length == 4 && (racine.StartsWith("COM", StringComparison.Ordinal) || racine.StartsWith("LPT", StringComparison.Ordinal)) && char.IsAsciiDigit(racine[3])))
             nom = parDefaut;
         // Truncation keeps the extension: a 130-character name ending in ".pdf" keeps its first
-        // 116 characters plus ".pdf".
+        // 116 characters plus ".pdf". An extension of 120 characters or more is cut like the rest.
         if (nom.Length > 120)
-            nom = nom[..(120 - Path.GetExtension(nom).Length)] + Path.GetExtension(nom);
+            nom = Path.GetExtension(nom).Length < 120
+                ? nom[..(120 - Path.GetExtension(nom).Length)] + Path.GetExtension(nom) : nom[..120];
         return nom;
     }
 

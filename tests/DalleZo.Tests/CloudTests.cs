@@ -87,13 +87,23 @@ public class CloudTests
     public void LaPageDuTunnelRecoitUnJetonNeuf()
     {
         Banc.Vider();
-        using var nuage = new Nuage();
+        var nuage = new Nuage();
         using var f = Fenetre.Ouvrir();
-        Nuage.Connecter(f, "marc");
-        f.Saisir("/studio/site/3f2b8c1e-5d7a-4e19-9c3b-2a6f0d8e4b17/configurer?serie=NVX-2041-A7");
-        Fenetre.Attendre(() => f.Source.StartsWith("https://b-nvx-2041-a7.box.boitier.example/"), "page du tunnel");
+        try
+        {
+            Nuage.Connecter(f, "marc");
+            f.Saisir("/studio/site/3f2b8c1e-5d7a-4e19-9c3b-2a6f0d8e4b17/configurer?serie=NVX-2041-A7");
+            Fenetre.Attendre(() => f.Source.StartsWith("https://b-nvx-2041-a7.box.boitier.example/"), "page du tunnel");
+            f.Saisir("{\"norvenix\":\"session\",\"corps\":\"expiree\"}");
+            Fenetre.Attendre(() => System.Text.RegularExpressions.Regex.IsMatch(f.Statut, "norvenixRenouvelerSession\\(\"[0-9a-f]{32}\"\\)"), "jeton rendu");
+        }
+        finally { nuage.Dispose(); }
+        // Le cloud relancé a oublié la session : il renvoie à sa connexion par une adresse relative,
+        // et la page apprend qu'il n'y a pas de jeton.
+        using var relance = new Nuage();
+        Thread.Sleep(10_000); // une demande au plus toutes les 10 s
         f.Saisir("{\"norvenix\":\"session\",\"corps\":\"expiree\"}");
-        Fenetre.Attendre(() => System.Text.RegularExpressions.Regex.IsMatch(f.Statut, "norvenixRenouvelerSession\\(\"[0-9a-f]{32}\"\\)"), "jeton rendu");
+        Fenetre.Attendre(() => f.Statut.EndsWith("norvenixRenouvelerSession(null);"), "aucun jeton");
     }
 
     [Fact]
