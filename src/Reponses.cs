@@ -174,9 +174,9 @@ public sealed class ClientCloud : IDisposable
             nom = parDefaut;
         // Truncation keeps the extension: a 130-character name ending in ".pdf" keeps its first
         // 116 characters plus ".pdf". An extension of 120 characters or more is cut like the rest.
+        var ext = Path.GetExtension(nom);
         if (nom.Length > 120)
-            nom = Path.GetExtension(nom).Length < 120
-                ? nom[..(120 - Path.GetExtension(nom).Length)] + Path.GetExtension(nom) : nom[..120];
+            nom = ext.Length < 120 ? nom[..(120 - ext.Length)] + ext : nom[..120];
         return nom;
     }
 
