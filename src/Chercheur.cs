@@ -71,7 +71,7 @@ public sealed class Chercheur : IDisposable
     private async Task Boucle(CancellationToken fin)
     {
         var attentes = new[] { 0, 1500, 2500 };
-        const int toursStables = 20000;
+        const int attenteStable = 20000;
         var tour = 0;
         while (!fin.IsCancellationRequested)
         {
@@ -93,7 +93,7 @@ public sealed class Chercheur : IDisposable
             }
             catch (OperationCanceledException) { break; }
             catch (Exception e) { journal?.Invoke("recherche réseau : " + e.GetType().Name); }
-            var delai = tour + 1 < attentes.Length ? attentes[tour + 1] : toursStables;
+            var delai = tour + 1 < attentes.Length ? attentes[tour + 1] : attenteStable;
             tour++;
             try { await Task.Delay(delai, fin).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }

@@ -27,13 +27,13 @@ public static class Dossiers
     /// </summary>
     public static string Telechargements()
     {
-        Guid inconnu = new("374DE290-123F-4565-9164-39C4925E467B"); // FOLDERID_Downloads
+        Guid idTelechargements = new("374DE290-123F-4565-9164-39C4925E467B"); // FOLDERID_Downloads
         // A missing shell32 or entry point falls through to the profile fallback instead of
         // throwing.
         try
         {
             // Zero is success, and any other result uses the profile fallback.
-            if (SHGetKnownFolderPath(ref inconnu, 0, IntPtr.Zero, out var ptr) == 0)
+            if (SHGetKnownFolderPath(ref idTelechargements, 0, IntPtr.Zero, out var ptr) == 0)
             {
                 // The shell allocates the string with the COM allocator, so it is freed in every
                 // case, even when the path is empty.

@@ -284,9 +284,9 @@ public sealed class FenetrePrincipale : Form
 
     private void AppliquerRole(Moi moi)
     {
-        if (memoireParc.Relire() is (var parqueExistant, _) &&
-            parqueExistant.Compte.Length > 0 && moi.Email.Length > 0 &&
-            !string.Equals(parqueExistant.Compte, moi.Email, StringComparison.OrdinalIgnoreCase))
+        if (memoireParc.Relire() is (var parcGarde, _) &&
+            parcGarde.Compte.Length > 0 && moi.Email.Length > 0 &&
+            !string.Equals(parcGarde.Compte, moi.Email, StringComparison.OrdinalIgnoreCase))
         {
             journal.Ecrire("autre compte : parc gardé et habilitation effacés");
             memoireParc.Effacer();
@@ -784,16 +784,16 @@ public sealed class FenetrePrincipale : Form
         {
             if (parc.Count == 0) { await ChargerParc(); }
             var serie = Regles.SerieDuTunnel(origine.Host);
-            if (serie is not null && parc.FirstOrDefault(p => Regles.SerieNormalisee(p.Serie) == Regles.SerieNormalisee(serie)) is { } e)
+            if (serie is not null && parc.FirstOrDefault(p => Regles.SerieNormalisee(p.Serie) == Regles.SerieNormalisee(serie)) is { } ecrin)
             {
-                var r = await cloud.Get(new Uri($"{Regles.BaseCloud}/studio/site/{Uri.EscapeDataString(e.Id)}/configurer"), TimeSpan.FromSeconds(10), null);
-                if (r.Location is { } v && Regles.EstHoteDuTunnel(v.Host)) { nouveau = Regles.PremierParametre(v, "jeton"); }
+                var r = await cloud.Get(new Uri($"{Regles.BaseCloud}/studio/site/{Uri.EscapeDataString(ecrin.Id)}/configurer"), TimeSpan.FromSeconds(10), null);
+                if (r.Location is { } cible && Regles.EstHoteDuTunnel(cible.Host)) { nouveau = Regles.PremierParametre(cible, "jeton"); }
                 if (nouveau is null && r.Statut is 401 or 403) { Message("Session Écrin expirée", "Reconnectez-vous avec votre compte Écrin (Mes Écrins), puis rouvrez cet Écrin."); }
             }
         }
-        else if (habilitation.Jeton is { } valide) // une box sur le reseau local : son badge local
+        else if (habilitation.Jeton is { } jeton) // une box sur le reseau local : son badge local
         {
-            nouveau = valide;
+            nouveau = jeton;
         }
         else { Message("Habilitation expirée", "Reconnectez-vous une fois avec votre compte Écrin (Internet requis), puis rouvrez cet Écrin."); }
         if (C is not null && urlAffichee is { } u && Uri.Compare(u, origine, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
@@ -816,15 +816,15 @@ public sealed class FenetrePrincipale : Form
         confirmationEnCours = true;
         try
         {
-            bool reste = !Choisir(
+            bool partir = !Choisir(
                 "Le code de cette étiquette n'est gardé nulle part",
                 "L'étiquette n'est pas imprimée et le livret n'est pas téléchargé. Ce code ne sera plus "
                 + "jamais affiché : le cloud n'en garde qu'une empreinte. Imprimez l'étiquette "
                 + "(Ctrl+P, ou « Microsoft Print to PDF ») ou téléchargez le livret avant de partir "
                 + "— sinon il faudra une nouvelle étiquette (nouveau code), depuis la fiche console de l'Écrin.",
                 "Rester sur la fiche", "Partir sans l'étiquette", true);
-            if (reste) { ficheAGarder = false; }
-            return reste;
+            if (partir) { ficheAGarder = false; }
+            return partir;
         }
         finally { confirmationEnCours = false; }
     }
@@ -984,11 +984,11 @@ public sealed class FenetrePrincipale : Form
     {
         var op = e.DownloadOperation;
         Uri.TryCreate(op.Uri, UriKind.Absolute, out var origine);
-        bool cloud = origine is not null && (origine.Scheme is "http" or "https");
-        if (!(cloud ? Regles.HoteAutorise(origine!) : urlAffichee is not null && Regles.HoteAutorise(urlAffichee)))
+        bool adresseWeb = origine is not null && (origine.Scheme is "http" or "https");
+        if (!(adresseWeb ? Regles.HoteAutorise(origine!) : urlAffichee is not null && Regles.HoteAutorise(urlAffichee)))
         {
             e.Cancel = true; // jamais un fichier qui viendrait d'ailleurs
-            if (cloud) { OuvrirDehors(origine!); }
+            if (adresseWeb) { OuvrirDehors(origine!); }
             return;
         }
         // Un nom sûr et libre dans Téléchargements.
@@ -1110,9 +1110,9 @@ public sealed class FenetrePrincipale : Form
                 if (manuel) { Message("Mise à jour", $"Écrin Studio est à jour ({VersionApp.Numero})."); }
                 return;
             }
-            var apropos = m.Notes.Length > 0 ? "\n\n" + (m.Notes.Length > 600 ? m.Notes[..600] + "…" : m.Notes) : "";
+            var notes = m.Notes.Length > 0 ? "\n\n" + (m.Notes.Length > 600 ? m.Notes[..600] + "…" : m.Notes) : "";
             if (!Choisir("Mise à jour disponible",
-                    $"Écrin Studio {m.Version} est disponible (vous avez {VersionApp.Numero}).{apropos}",
+                    $"Écrin Studio {m.Version} est disponible (vous avez {VersionApp.Numero}).{notes}",
                     "Installer maintenant", "Plus tard", true))
             {
                 return;
@@ -1222,8 +1222,8 @@ public sealed class FenetrePrincipale : Form
     {
         try
         {
-            var o = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-            File.WriteAllText(FichierPlacement, System.Text.Json.JsonSerializer.Serialize(new[] { o.X, o.Y, o.Width, o.Height, WindowState == FormWindowState.Maximized ? 1 : 0 }));
+            var bornes = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
+            File.WriteAllText(FichierPlacement, System.Text.Json.JsonSerializer.Serialize(new[] { bornes.X, bornes.Y, bornes.Width, bornes.Height, WindowState == FormWindowState.Maximized ? 1 : 0 }));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

@@ -230,19 +230,19 @@ public static class Mdns
         var ips = reponses.Where(e => e.Type == TypeDns.A && e.Adresse is not null)
             .GroupBy(e => NomNormalise(e.Nom)).ToDictionary(g => g.Key, g => g.Select(e => e.Adresse!).ToList());
         var boxes = new List<(string, IPAddress, int)>();
-        var sans = new List<string>();          // instances annoncées sans SRV
+        var sansSrv = new List<string>();       // instances annoncées sans SRV
         var sansAdresse = new List<string>();
         foreach (var instance in instances)
         {
-            if (!srv.TryGetValue(instance, out var d)) { sans.Add(instance); continue; }
-            var cible = NomNormalise(d.Cible!);
+            if (!srv.TryGetValue(instance, out var enregistrementSrv)) { sansSrv.Add(instance); continue; }
+            var cible = NomNormalise(enregistrementSrv.Cible!);
             // A target is listed once, even if several instances point to it.
             if (!ips.TryGetValue(cible, out var adresses)) { if (!sansAdresse.Contains(cible)) sansAdresse.Add(cible); continue; }
             // A private IPv4 address is preferred when the box announces several; otherwise the
             // first one received is used.
             var ip = adresses.FirstOrDefault(a => Regles.EstIPv4Privee(a.ToString())) ?? adresses[0];
-            boxes.Add((instance, ip, d.Port));
+            boxes.Add((instance, ip, enregistrementSrv.Port));
         }
-        return new ResolutionMdns(boxes, sans, sansAdresse);
+        return new ResolutionMdns(boxes, sansSrv, sansAdresse);
     }
 }

@@ -160,15 +160,15 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
         {
             // Un Écrin est sur ce réseau s'il figure parmi ceux trouvés ; sinon
             // il se joint par le tunnel.
-            var sur = b.Serie.Length > 0
+            var surCeReseau = b.Serie.Length > 0
                       && trouvees.Any(x => Regles.SerieNormalisee(x.Serie) == Regles.SerieNormalisee(b.Serie));
             s.Append("<div class=\"ligne\"><div class=\"corps\"><b>").Append(E(b.Nom)).Append("</b>")
-             .Append("<div class=\"note\">").Append(E(b.Serie)).Append(sur
+             .Append("<div class=\"note\">").Append(E(b.Serie)).Append(surCeReseau
                  ? " · sur ce réseau"
                  : " · hors de ce réseau : par le tunnel, quand Internet revient").Append("</div></div>");
             // A saved box off this network gets no Configure button. It can only be reached
             // through the tunnel.
-            if (sur)
+            if (surCeReseau)
                 s.Append(BoutonConfigurer(b.Serie, v.HabilitationValide));
             s.Append("</div>");
         }

@@ -71,7 +71,7 @@ public static class Regles
         // Ordinal sorting by serial makes the script text identical for the same set of boxes,
         // whatever order they were found in. The JavaScript encoder escapes characters such as <
         // and &, so device-supplied names and versions stay inside the JSON literal.
-        var forme = System.Text.Json.JsonSerializer.Serialize(
+        var json = System.Text.Json.JsonSerializer.Serialize(
             boxes.OrderBy(b => b.Serie, StringComparer.Ordinal)
                 .Select(b => new Dictionary<string, string>
                 {
@@ -84,7 +84,7 @@ public static class Regles
             JsonSur);
         // The guard makes the call do nothing when the page has not defined the hook.
         return "window.DalleZo && window.DalleZo.reseau && " +
-               $"window.DalleZo.reseau({forme});";
+               $"window.DalleZo.reseau({json});";
     }
 
     /// <summary>

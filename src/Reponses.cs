@@ -70,7 +70,7 @@ public sealed class ClientCloud : IDisposable
 
     private async Task<Reponse> Envoyer(HttpRequestMessage m, TimeSpan delai, string? accepter)
     {
-        var parcours = m.RequestUri!.AbsoluteUri;
+        var adresse = m.RequestUri!.AbsoluteUri;
         string? jeton = null;
         var cookie = await cookies(m.RequestUri).ConfigureAwait(false);
         // An empty string means no account for this address, so neither Cookie nor Authorization
@@ -91,8 +91,8 @@ public sealed class ClientCloud : IDisposable
         if (accepter is not null)
             m.Headers.TryAddWithoutValidation("Accept", accepter);
         // The trace gets only a masked header, so the token itself never reaches the log.
-        var avec = jeton is null ? (object?)null : new { authorization = "Bearer ***" };
-        Trace.Req(m.Method.Method, parcours, avec);
+        var entetes = jeton is null ? (object?)null : new { authorization = "Bearer ***" };
+        Trace.Req(m.Method.Method, adresse, entetes);
 
         using var expire = new CancellationTokenSource(delai);
         try
@@ -106,36 +106,36 @@ public sealed class ClientCloud : IDisposable
                 or HttpStatusCode.RedirectKeepVerb or HttpStatusCode.TemporaryRedirect
                 or (HttpStatusCode)308)
             {
-                Trace.Res(r.StatusCode, parcours, "[redirection]");
+                Trace.Res(r.StatusCode, adresse, "[redirection]");
                 return new((int)r.StatusCode, [], null, null, r.Headers.Location is { } cible ? new Uri(m.RequestUri, cible) : null);
             }
             using Stream flux = await r.Content.ReadAsStreamAsync(expire.Token).ConfigureAwait(false);
             using MemoryStream tampon = new();
-            var lu = new byte[64 * 1024];
+            var bloc = new byte[64 * 1024];
             int n;
-            while ((n = await flux.ReadAsync(lu, expire.Token).ConfigureAwait(false)) > 0)
+            while ((n = await flux.ReadAsync(bloc, expire.Token).ConfigureAwait(false)) > 0)
             {
                 // The size is checked before writing, so the buffer never goes past TailleMax;
                 // exactly 32 MiB is accepted and one more byte throws.
                 if (tampon.Length + n > TailleMax)
                     throw new LoginException("Contenu trop grand (max " + TailleMax + " octets).");
-                await tampon.WriteAsync(lu.AsMemory(0, n), expire.Token);
+                await tampon.WriteAsync(bloc.AsMemory(0, n), expire.Token);
             }
             var octets = tampon.ToArray();
             // Error statuses are answered like the others, body included: the caller reads the
             // status. Bodies under 600 bytes are traced in full, and larger ones only as a placeholder.
-            Trace.Res(r.StatusCode, parcours, octets.Length < 600 ? Encoding.UTF8.GetString(octets) : "[contenu]");
+            Trace.Res(r.StatusCode, adresse, octets.Length < 600 ? Encoding.UTF8.GetString(octets) : "[contenu]");
             // A relative Location is resolved against the address of the request.
             return new((int)r.StatusCode, octets, r.Content.Headers.ContentType?.MediaType,
                 r.Content.Headers.ContentDisposition?.ToString(),
-                r.RequestMessage!.RequestUri is { } an && r.Headers.Location is { } ab ? new Uri(an, ab) : null);
+                r.RequestMessage!.RequestUri is { } origine && r.Headers.Location is { } destination ? new Uri(origine, destination) : null);
         }
         catch (OperationCanceledException) when (expire.IsCancellationRequested)
         {
             // This is reached only when this call's own delay expired; other cancellations
             // propagate unchanged.
             var msg = "Aucune réponse du service après " + (int)delai.TotalSeconds + " s.";
-            Trace.LogHote("req !! " + m.Method.Method + " " + parcours + "  → " + msg + "\n");
+            Trace.LogHote("req !! " + m.Method.Method + " " + adresse + "  → " + msg + "\n");
             return new(0, [], null, null, null);
         }
         catch (HttpRequestException e)
@@ -147,7 +147,7 @@ public sealed class ClientCloud : IDisposable
                       || cause == "Name or service not known"
                 ? "Impossible de joindre le cloud — vérifiez votre connexion Internet."
                 : "Le cloud ne répond plus (" + cause + ").";
-            Trace.LogHote("req !! " + m.Method.Method + " " + parcours + "  → " + msg + "\n");
+            Trace.LogHote("req !! " + m.Method.Method + " " + adresse + "  → " + msg + "\n");
             return new(0, [], null, null, null);
         }
     }
