@@ -68,7 +68,7 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
     /// result fits both between tags and inside data-serie or data-cle. Null and empty both give
     /// "". Example: a&lt;b"c becomes a&amp;lt;b&amp;quot;c.
     /// </summary>
-    public static string E(string? s)
+    public static string Echapper(string? s)
     {
         if (string.IsNullOrEmpty(s))
             return "";
@@ -104,19 +104,19 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
         // SecondesRestantes is the value meant for this banner.
         s.Append("<p class=\"bandeau\"><b>Hors ligne</b> — l'application réessaie toute seule ; prochaine tentative dans <span id=\"prochaine\">…</span> s — ")
          .Append(v.ParcLe is { } l
-             ? "liste du " + E(DateLisible(l))
+             ? "liste du " + Echapper(DateLisible(l))
              : "aucune liste gardée sur ce PC")
          .Append("</p>");
 
-        s.Append("<div class=\"carte\"><p>").Append(E(v.Motif)).Append("</p><p class=\"note\">");
+        s.Append("<div class=\"carte\"><p>").Append(Echapper(v.Motif)).Append("</p><p class=\"note\">");
         // Access counts only when it is valid and has an expiry date. A valid access with no date
         // falls to the last branch and is shown as "no access yet".
         if (v.HabilitationValide && v.HabilitationExpire is { } ok)
-            s.Append("Accès local valable jusqu'au ").Append(E(DateLisible(ok)))
-                .Append(v.Organisation.Length > 0 ? " — " + E(v.Organisation) : "")
+            s.Append("Accès local valable jusqu'au ").Append(Echapper(DateLisible(ok)))
+                .Append(v.Organisation.Length > 0 ? " — " + Echapper(v.Organisation) : "")
                 .Append(". Les Écrins de ce réseau restent configurables.");
         else if (v.HabilitationExpire is { } ko)
-            s.Append("Habilitation locale expirée le ").Append(E(DateLisible(ko)))
+            s.Append("Habilitation locale expirée le ").Append(Echapper(DateLisible(ko)))
                 .Append(" : reconnectez-vous une fois avec Internet. Sans elle, aucun Écrin ne s'ouvre, même sur ce réseau.");
         else
             s.Append("Pas encore d'habilitation locale sur ce PC : connectez-vous une fois avec Internet. Sans elle, aucun Écrin ne s'ouvre, même sur ce réseau.");
@@ -137,9 +137,9 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
             // the detail line leaves it out.
             var avecNom = t.Nom.Length > 0 && t.Nom != t.Serie;
             s.Append("<div class=\"ligne\"><div class=\"corps\"><b>")
-             .Append(E(avecNom ? t.Nom : t.Serie))
+             .Append(Echapper(avecNom ? t.Nom : t.Serie))
              .Append("</b><div class=\"note\">")
-             .Append(E(string.Join(" · ", new[]
+             .Append(Echapper(string.Join(" · ", new[]
              {
                  avecNom ? t.Serie : "",
                  t.Hote + ":" + t.Port,
@@ -162,8 +162,8 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
             // il se joint par le tunnel.
             var surCeReseau = b.Serie.Length > 0
                       && trouvees.Any(x => Regles.SerieNormalisee(x.Serie) == Regles.SerieNormalisee(b.Serie));
-            s.Append("<div class=\"ligne\"><div class=\"corps\"><b>").Append(E(b.Nom)).Append("</b>")
-             .Append("<div class=\"note\">").Append(E(b.Serie)).Append(surCeReseau
+            s.Append("<div class=\"ligne\"><div class=\"corps\"><b>").Append(Echapper(b.Nom)).Append("</b>")
+             .Append("<div class=\"note\">").Append(Echapper(b.Serie)).Append(surCeReseau
                  ? " · sur ce réseau"
                  : " · hors de ce réseau : par le tunnel, quand Internet revient").Append("</div></div>");
             // A saved box off this network gets no Configure button. It can only be reached
@@ -182,7 +182,7 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
     /// </summary>
     private static string BoutonConfigurer(string serie, bool habilite) =>
         habilite
-            ? "<button class=\"btn petit or\" type=\"button\" data-geste=\"configurer\" data-serie=\"" + E(serie) + "\">Configurer</button>"
+            ? "<button class=\"btn petit or\" type=\"button\" data-geste=\"configurer\" data-serie=\"" + Echapper(serie) + "\">Configurer</button>"
             : "<button class=\"btn petit\" type=\"button\" disabled aria-disabled=\"true\" title=\"Sans habilitation locale : connectez-vous une fois avec Internet\">Configurer</button>";
 
     public static string Atelier(VueAtelier v, string versionApp)
@@ -190,7 +190,7 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
         var s = new StringBuilder();
         s.Append("<h1>Atelier</h1><p class=\"sous\">Les mini-PC NORVENIX de ce réseau : fabriquer un Écrin, imprimer son étiquette, la refaire.</p>");
         if (v.Message.Length > 0)
-            s.Append("<p class=\"bandeau\">").Append(E(v.Message)).Append("</p>");
+            s.Append("<p class=\"bandeau\">").Append(Echapper(v.Message)).Append("</p>");
         if (!v.RegistreLu)
             s.Append("<p class=\"note\">Le registre n'a pas encore répondu : seul un mini-PC neuf peut être fabriqué, aucune étiquette n'est proposée à refaire.</p>");
         s.Append("<div class=\"carte liste\">");
@@ -200,8 +200,8 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
         {
             // Le nom enregistré s'il existe, sinon l'identifiant d'atelier.
             var titre = l.Box.Enregistree ? l.Box.Nom : "Écrin " + Regles.IdentifiantAtelier(l.Box);
-            s.Append("<div class=\"ligne\"><div class=\"corps\"><b>").Append(E(titre)).Append("</b>")
-             .Append("<div class=\"note\">").Append(E(l.Box.Hote + (l.Box.Version.Length > 0 ? " (v" + l.Box.Version + ")" : "") + " · " + l.Etat.Mention)).Append("</div></div>");
+            s.Append("<div class=\"ligne\"><div class=\"corps\"><b>").Append(Echapper(titre)).Append("</b>")
+             .Append("<div class=\"note\">").Append(Echapper(l.Box.Hote + (l.Box.Version.Length > 0 ? " (v" + l.Box.Version + ")" : "") + " · " + l.Etat.Mention)).Append("</div></div>");
             // While a build is running, every action button on the page is disabled. The script
             // then drops their clicks.
             var inerte = v.FabricationEnCours ? " disabled aria-disabled=\"true\"" : "";
@@ -209,10 +209,10 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
             switch (l.Etat.Geste)
             {
                 case GesteAtelier.Fabriquer:
-                    s.Append("<button class=\"btn petit or\" type=\"button\" data-geste=\"fabriquer\" data-cle=\"").Append(E(l.Box.Cle)).Append('"').Append(inerte).Append(">Fabriquer</button>");
+                    s.Append("<button class=\"btn petit or\" type=\"button\" data-geste=\"fabriquer\" data-cle=\"").Append(Echapper(l.Box.Cle)).Append('"').Append(inerte).Append(">Fabriquer</button>");
                     break;
                 case GesteAtelier.RefaireEtiquette:
-                    s.Append("<button class=\"btn petit\" type=\"button\" data-geste=\"refaire\" data-cle=\"").Append(E(l.Box.Cle)).Append('"').Append(inerte)
+                    s.Append("<button class=\"btn petit\" type=\"button\" data-geste=\"refaire\" data-cle=\"").Append(Echapper(l.Box.Cle)).Append('"').Append(inerte)
                         .Append(" title=\"Étiquette perdue ou jamais imprimée : la fiche console de cet Écrin, où « Nouvelle étiquette (nouveau code) » en fabrique une neuve. L'ancienne cesse de valoir.\">Refaire l'étiquette</button>");
                     break;
             }
@@ -236,10 +236,10 @@ h2{font-size:12px;font-weight:700;letter-spacing:.12em;text-transform:uppercase;
             + "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; style-src 'unsafe-inline'; font-src 'self'; img-src 'self' data:; script-src 'nonce-"
             + nonce + "'; base-uri 'none'; form-action 'none'\">"
             + "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">"
-            + "<title>" + E(titre) + "</title><style>" + Style + "</style></head><body>"
+            + "<title>" + Echapper(titre) + "</title><style>" + Style + "</style></head><body>"
             + "<header class=\"barre\"><span class=\"marque\">ÉCRIN</span>"
-            + "<span class=\"chemin\">Studio · <b>" + E(chemin) + "</b></span></header>"
-            + "<main class=\"zone\">" + corps + "<p class=\"pied\">Écrin Studio " + E(versionApp) + " pour Windows</p></main>"
+            + "<span class=\"chemin\">Studio · <b>" + Echapper(chemin) + "</b></span></header>"
+            + "<main class=\"zone\">" + corps + "<p class=\"pied\">Écrin Studio " + Echapper(versionApp) + " pour Windows</p></main>"
             + "<script nonce=\"" + nonce + "\">(function(){document.addEventListener('click',function(e){"
             + "var b=e.target.closest&&e.target.closest('[data-geste]');if(!b||b.disabled)return;"
             + "try{window.chrome.webview.postMessage({page:'" + page + "',geste:b.getAttribute('data-geste'),serie:b.getAttribute('data-serie')||'',cle:b.getAttribute('data-cle')||''});}catch(x){}"

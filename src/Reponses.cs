@@ -135,7 +135,7 @@ public sealed class ClientCloud : IDisposable
             // This is reached only when this call's own delay expired; other cancellations
             // propagate unchanged.
             var msg = "Aucune réponse du service après " + (int)delai.TotalSeconds + " s.";
-            Trace.LogHote("req !! " + m.Method.Method + " " + adresse + "  → " + msg + "\n");
+            Trace.Ecrire("req !! " + m.Method.Method + " " + adresse + "  → " + msg + "\n");
             return new(0, [], null, null, null);
         }
         catch (HttpRequestException e)
@@ -147,7 +147,7 @@ public sealed class ClientCloud : IDisposable
                       || cause == "Name or service not known"
                 ? "Impossible de joindre le cloud — vérifiez votre connexion Internet."
                 : "Le cloud ne répond plus (" + cause + ").";
-            Trace.LogHote("req !! " + m.Method.Method + " " + adresse + "  → " + msg + "\n");
+            Trace.Ecrire("req !! " + m.Method.Method + " " + adresse + "  → " + msg + "\n");
             return new(0, [], null, null, null);
         }
     }

@@ -9,12 +9,12 @@ public static class Trace
     public static string Chemin => Path.Combine(Dossiers.App, "trace.log");
 
     public static void Req(string methode, string adresse, object? entetes) =>
-        LogHote("req → " + methode + " " + adresse
+        Ecrire("req → " + methode + " " + adresse
             + (entetes is null ? "" : "  " + JsonSerializer.Serialize(entetes)) + "\n");
 
     public static void Res(HttpStatusCode statut, string adresse, string corps) =>
-        LogHote("res ← " + (int)statut + " " + adresse + "  " + corps + "\n");
+        Ecrire("res ← " + (int)statut + " " + adresse + "  " + corps + "\n");
 
-    public static void LogHote(string texte) =>
+    public static void Ecrire(string texte) =>
         Journal.Ajouter(Chemin, DateTimeOffset.Now.ToString("HH:mm:ss.fff ", System.Globalization.CultureInfo.InvariantCulture) + texte);
 }
