@@ -859,7 +859,7 @@ public sealed class FenetrePrincipale : Form
         {
             var r = await cloud.PostFormulaire(action, champs, TimeSpan.FromSeconds(30));
             if (r.Statut != 200 || r.Type != "application/pdf" || r.Octets.Length < 5
-                || r.Octets[0] != (byte)'%')
+                || r.Octets[0] != '%')
             {
                 Message("La fiche d'étiquette reste à l'écran",
                     "Le livret n'a pas pu être préparé ("

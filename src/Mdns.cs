@@ -130,7 +130,7 @@ public static class Mdns
             // is reset to this value below.
             var suivant = pos + longueur;
             if (classe == Classe)
-                switch ((TypeDns)(ushort)type)
+                switch ((TypeDns)type)
                 {
                     case TypeDns.Ptr:
                         {
