@@ -158,21 +158,21 @@ public sealed class Chercheur : IDisposable
                 System.Net.Sockets.SocketOptionName.MulticastTimeToLive, 255);
             var id = (ushort)Random.Shared.Next(1, 65535);
             var cibles = new List<(string Nom, TypeDns Type)>
-                { ("_norvenix-box._tcp.local", TypeDns.Ptr) };
+                { (Mdns.Service, TypeDns.Ptr) };
             for (var passe = 0; passe < 3 && cibles.Count > 0; passe++)
             {
                 var requete = Mdns.Requete(id, cibles);
                 await udp.SendAsync(requete, Mdns.Groupe, fin).ConfigureAwait(false);
                 await Recevoir(udp, id, lus, fin,
                     passe == 0 ? attenteMs : attenteMs * 2 / 3, accepter).ConfigureAwait(false);
-                var r = Mdns.Resoudre(lus, "_norvenix-box._tcp.local");
+                var r = Mdns.Resoudre(lus, Mdns.Service);
                 cibles = r.InstancesSansSrv.Select(n => (n, TypeDns.Srv))
                     .Concat(r.HotesSansAdresse.Select(n => (n, TypeDns.A))).Take(16).ToList();
             }
         }
         catch (System.Net.Sockets.SocketException) { return new(); }
         catch (ArgumentException) { return new(); } // interface hors de portée du multicast
-        return Mdns.Resoudre(lus, "_norvenix-box._tcp.local").Trouvees
+        return Mdns.Resoudre(lus, Mdns.Service).Trouvees
             .Where(t => accepter(t.Ip)).Select(t => (t.Ip, t.Port)).ToList();
     }
 

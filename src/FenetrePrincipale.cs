@@ -360,7 +360,7 @@ public sealed class FenetrePrincipale : Form
         // du reseau tels qu'ils sont maintenant.
         if (!chercheur.Actif) { chercheur.Demarrer(); }
         if (reessai.Armer(DateTimeOffset.Now)) { journal.Ecrire("réessai automatique armé"); }
-        OuvrirPageLocale("hors-ligne.html");
+        OuvrirPageLocale(PagesLocales.PageHorsLigne);
     }
 
     private void SurCertificat(object? s, CoreWebView2ServerCertificateErrorDetectedEventArgs e)
@@ -382,7 +382,7 @@ public sealed class FenetrePrincipale : Form
 
     private async Task BattementReessai()
     {
-        if (!reessai.Arme || pageLocale != "hors-ligne.html" || C is null || tentativeEnCours) { return; }
+        if (!reessai.Arme || pageLocale != PagesLocales.PageHorsLigne || C is null || tentativeEnCours) { return; }
         var maintenant = DateTimeOffset.Now;
         if (!reessai.Tic(maintenant))
         {
@@ -399,7 +399,7 @@ public sealed class FenetrePrincipale : Form
                 if (reessai.DoitJournaliserLEchec(DateTimeOffset.Now)) { journal.Ecrire("réessai automatique : toujours hors ligne"); }
                 return;
             }
-            if (pageLocale != "hors-ligne.html") { return; } // l'utilisateur a navigué entre-temps
+            if (pageLocale != PagesLocales.PageHorsLigne) { return; } // l'utilisateur a navigué entre-temps
             reessai.Reussi();
             journal.Ecrire("réseau revenu, Mes Écrins rouvert");
             await OuvrirLaBonnePorte();
@@ -412,7 +412,7 @@ public sealed class FenetrePrincipale : Form
         if (!exploitant) { Message("Atelier", "L'Atelier est réservé au compte concepteur (exploitant MAISON ORLANE)."); return; }
         if (!chercheur.Actif) { chercheur.Demarrer(); }
         _ = ChargerRegistreAtelier();
-        OuvrirPageLocale("atelier.html");
+        OuvrirPageLocale(PagesLocales.PageAtelier);
     }
 
     private void Naviguer(Uri u)
@@ -432,7 +432,7 @@ public sealed class FenetrePrincipale : Form
             using var sortie = File.Create(Path.Combine(Dossiers.Pages, "montserrat.woff2"));
             entree?.CopyTo(sortie);
             C.SetVirtualHostNameToFolderMapping(
-                "pages.dallezo.example", Dossiers.Pages, CoreWebView2HostResourceAccessKind.Deny);
+                PagesLocales.Hote, Dossiers.Pages, CoreWebView2HostResourceAccessKind.Deny);
         }
         catch (IOException ex) { journal.Ecrire($"pages locales : {ex.GetType().Name}"); }
         catch (UnauthorizedAccessException ex) { journal.Ecrire($"pages locales : {ex.GetType().Name}"); }
@@ -450,7 +450,7 @@ public sealed class FenetrePrincipale : Form
 
     private void EcrirePageLocale(string page)
     {
-        string html = page == "atelier.html"
+        string html = page == PagesLocales.PageAtelier
             ? PagesLocales.Atelier(new VueAtelier(
                 [.. chercheur.Boxes.Select(b => new LigneAtelier(
                     b,
@@ -516,7 +516,7 @@ public sealed class FenetrePrincipale : Form
             SurLeFil(() => _ = Deconnexion());
             return;
         }
-        if (u.Host.Equals("pages.dallezo.example", StringComparison.OrdinalIgnoreCase))
+        if (u.Host.Equals(PagesLocales.Hote, StringComparison.OrdinalIgnoreCase))
         {
             // Seules les pages lancées par le Studio lui-même passent, et le
             // rechargement de la page locale affichée.
@@ -747,26 +747,26 @@ public sealed class FenetrePrincipale : Form
     {
         switch ((page, geste))
         {
-            case ("hors-ligne.html", "configurer"):
+            case (PagesLocales.PageHorsLigne, "configurer"):
                 if (chercheur.BoxLocale(serie) is { } locale) { OuvrirBoxLocale(locale); }
                 else Message("Écrin introuvable sur ce réseau", "L'application ne voit plus cet Écrin sur le réseau local.");
                 break;
-            case ("hors-ligne.html", "reessayer"):
+            case (PagesLocales.PageHorsLigne, "reessayer"):
                 reessai.TentativeManuelle(DateTimeOffset.Now);
                 _ = OuvrirLaBonnePorte();
                 break;
             case (_, "actualiser"):
                 chercheur.Demarrer();
-                if (page == "atelier.html") { _ = ChargerRegistreAtelier(); }
+                if (page == PagesLocales.PageAtelier) { _ = ChargerRegistreAtelier(); }
                 RegenererPageLocale();
                 break;
-            case ("atelier.html", "fabriquer"):
+            case (PagesLocales.PageAtelier, "fabriquer"):
                 if (exploitant && chercheur.ParCle(cle) is { } aFabriquer) { _ = Fabriquer(aFabriquer); }
                 break;
-            case ("atelier.html", "refaire"):
+            case (PagesLocales.PageAtelier, "refaire"):
                 if (exploitant && chercheur.ParCle(cle) is { } aRefaire) { RefaireEtiquette(aRefaire); }
                 break;
-            case ("atelier.html", "console"):
+            case (PagesLocales.PageAtelier, "console"):
                 if (exploitant) { Naviguer(new Uri(Regles.BaseCloud + "/admin")); }
                 break;
         }
@@ -900,7 +900,7 @@ public sealed class FenetrePrincipale : Form
     {
         var r = await cloud.Get(new Uri(Regles.UrlRegistreAtelier), TimeSpan.FromSeconds(8));
         registreAtelier = r.Statut == 200 ? Lectures.LireParcAtelier(r.Texte) : null;
-        if (pageLocale == "atelier.html") { regenerer.Stop(); regenerer.Start(); }
+        if (pageLocale == PagesLocales.PageAtelier) { regenerer.Stop(); regenerer.Start(); }
     }
 
     /// La fabrication : le cloud cree l'identite, l'app l'injecte dans l'Norvenix
@@ -1035,7 +1035,7 @@ public sealed class FenetrePrincipale : Form
         chercheur.Demarrer(); // reprend la route si elle s'etait arretee
         if (pageLocale is not null)
         {
-            if (pageLocale == "atelier.html") { _ = ChargerRegistreAtelier(); }
+            if (pageLocale == PagesLocales.PageAtelier) { _ = ChargerRegistreAtelier(); }
             RegenererPageLocale();
         }
         else if (urlAffichee is null) { _ = OuvrirLaBonnePorte(); }

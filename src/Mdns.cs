@@ -217,7 +217,7 @@ public static class Mdns
     // PTR pointe vers l'instance, SRV porte le port, A donne l'IP.
     //
     // Une instance sans SRV, ou dont la cible n'a pas de A, est rendue à part.
-    public static ResolutionMdns Resoudre(IEnumerable<EnregistrementDns> tous, string service = "_norvenix-box._tcp.local")
+    public static ResolutionMdns Resoudre(IEnumerable<EnregistrementDns> tous, string service = Service)
     {
         var reponses = tous.ToList();
         var s = NomNormalise(service);
