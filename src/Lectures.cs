@@ -46,7 +46,7 @@ public static class Lectures
             serie, empreinte.Length > 0 ? empreinte : serie, Vrai(o, "enregistree"));
     }
 
-    /// <summary>GET /clive/ecrins de l'atelier. null si la forme est autre.</summary>
+    /// <summary>GET /studio/api/parc : le parc du compte. null si la forme est autre.</summary>
     public static LectureParc? LireParc(string json)
     {
         if (Objet(json) is not { } o || !o.TryGetProperty("ecrins", out var liste)
@@ -67,7 +67,7 @@ public static class Lectures
     }
 
     /// <summary>
-    /// GET /clive/studios/moi/ecrins : le parc avec son statut, série normalisée.
+    /// GET /admin/api/parc : le registre de l'atelier, statut par série normalisée.
     /// null si la forme est autre, dictionnaire vide si l'atelier n'a pas d'Écrin.
     /// </summary>
     public static Dictionary<string, FicheRegistre>? LireParcAtelier(string json)
