@@ -100,14 +100,16 @@ public sealed class ClientCloud : IDisposable
             // Completing on headers lets the body be read in chunks, under both the size cap and
             // the same expiry token.
             using var r = await http.SendAsync(m, HttpCompletionOption.ResponseHeadersRead, expire.Token).ConfigureAwait(false);
+            // A relative Location is resolved against the address of the request.
+            var location = r.RequestMessage!.RequestUri is { } origine && r.Headers.Location is { } destination ? new Uri(origine, destination) : null;
             // The handler does not follow redirects, so the caller gets the status and Location
-            // (a relative one resolved against the address of the request) with an empty body.
+            // with an empty body.
             if (r.StatusCode is HttpStatusCode.Moved or HttpStatusCode.Redirect
                 or HttpStatusCode.RedirectKeepVerb or HttpStatusCode.TemporaryRedirect
                 or (HttpStatusCode)308)
             {
                 Trace.Res(r.StatusCode, adresse, "[redirection]");
-                return new((int)r.StatusCode, [], null, null, r.Headers.Location is { } cible ? new Uri(m.RequestUri, cible) : null);
+                return new((int)r.StatusCode, [], null, null, location);
             }
             using Stream flux = await r.Content.ReadAsStreamAsync(expire.Token).ConfigureAwait(false);
             using MemoryStream tampon = new();
@@ -125,10 +127,8 @@ public sealed class ClientCloud : IDisposable
             // Error statuses are answered like the others, body included: the caller reads the
             // status. Bodies under 600 bytes are traced in full, and larger ones only as a placeholder.
             Trace.Res(r.StatusCode, adresse, octets.Length < 600 ? Encoding.UTF8.GetString(octets) : "[contenu]");
-            // A relative Location is resolved against the address of the request.
             return new((int)r.StatusCode, octets, r.Content.Headers.ContentType?.MediaType,
-                r.Content.Headers.ContentDisposition?.ToString(),
-                r.RequestMessage!.RequestUri is { } origine && r.Headers.Location is { } destination ? new Uri(origine, destination) : null);
+                r.Content.Headers.ContentDisposition?.ToString(), location);
         }
         catch (OperationCanceledException) when (expire.IsCancellationRequested)
         {
